@@ -298,8 +298,8 @@ namespace Alsaren.GraphTransform
 
         /// <summary>
         /// Same as InitVectorTable, but over the 65536-entry diangle-based tables. Vector positions
-        /// are taken as evenly spaced by delta starting at StartAngle, so angleArray[i + 1] is used
-        /// here as a multiplier of delta.
+        /// are taken as evenly spaced by delta starting at StartAngle, so vector i + 1 starts at
+        /// StartAngle + delta * (i + 1).
         /// </summary>
         private bool InitVectorTable2(IList<double> angleArray, double StartAngle, double EndAngle,
             double invDepthIncrement)
@@ -318,7 +318,7 @@ namespace Alsaren.GraphTransform
             while (j < 65536 && m_atanTable2[j] < EndAngle)
             {
                 float angle = m_atanTable2[j];
-                while (i < vectors - 1 && angle >= StartAngle + delta * angleArray[i + 1])
+                while (i < vectors - 1 && angle >= StartAngle + delta * (i + 1))
                 {
                     i++;
                 }

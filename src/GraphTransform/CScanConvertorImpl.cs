@@ -76,8 +76,7 @@ namespace Alsaren.GraphTransform
         public uint m_pitch;
 
         /// <summary>
-        /// The DisplayMode check loops to Length - 1, so the last entry here is never matched and
-        /// setting it returns false.
+        /// The display modes SetParameter accepts; any other mode is refused.
         /// </summary>
         private static FImModesEnum[] dispModes = new FImModesEnum[]
             {
@@ -87,7 +86,8 @@ namespace Alsaren.GraphTransform
                 FImModesEnum.M2DVariance,
                 FImModesEnum.ColorVelocityArbitration, FImModesEnum.ColorDirPower,
                 FImModesEnum.B2DColorVel, FImModesEnum.ColorPower, FImModesEnum.ColorVariance,
-                FImModesEnum.ColorVelocityVariance, FImModesEnum.ColorPDI, FImModesEnum.B2DColorDirM
+                FImModesEnum.ColorVelocityVariance, FImModesEnum.ColorPDI, FImModesEnum.B2DColorDirM,
+                FImModesEnum.BTM2DTissue, FImModesEnum.BTMVelTissue, FImModesEnum.BTMDivTissue
             };
 
         private static FImModesEnum[] mmModes = new FImModesEnum[]
@@ -302,9 +302,9 @@ namespace Alsaren.GraphTransform
                     break;
                 case RecordParams.DisplayMode:
                     FImModesEnum eDisplayModeValue = (FImModesEnum)System.Convert.ToInt32(value);
-                    // ok is still true from the start of the method here, so an unmatched mode
-                    // leaves m_DisplayMode unchanged and the error branch below is not reached.
-                    for (int i = 0; i < dispModes.Length - 1; i++)
+                    // An unmatched mode leaves m_DisplayMode unchanged and is reported as false.
+                    ok = false;
+                    for (int i = 0; i < dispModes.Length; i++)
                     {
                         if (eDisplayModeValue == dispModes[i])
                         {
@@ -321,12 +321,11 @@ namespace Alsaren.GraphTransform
                     break;
                 case RecordParams.DisplayTypePrimary:
                     int dTypePrimaryValue = (int)value;
-                    // Only 0 to 6 are stored; out-of-range values are logged and skipped, yet the
-                    // method still returns true.
+                    // Only 0 to 6 are stored; out-of-range values are logged and refused.
                     if (dTypePrimaryValue > 6 || dTypePrimaryValue < 0)
                     {
                         Logger.WriteLineError("GraphTransform: Unknown value: {0}", dTypePrimaryValue);
-                        break;
+                        return false;
                     }
                     m_DisplayTypePrimary[iMode] = (int)value;
                     ok = true;
@@ -349,8 +348,8 @@ namespace Alsaren.GraphTransform
         }
 
         /// <summary>
-        /// Reads back only BeamGridSize, VectorIncrement and Record; unlike SetParameter, "PPI" is
-        /// not a known mode here, so it returns false.
+        /// Reads back only BeamGridSize, VectorIncrement and Record; "Flow" and "PPI" both read
+        /// section 1, as in SetParameter.
         /// </summary>
         public override bool GetParameter(RecordParams paramId, string mode, out object value)
         {
@@ -362,7 +361,7 @@ namespace Alsaren.GraphTransform
             {
                 iMode = 0;
             }
-            else if (mode == "Flow")
+            else if (mode == "Flow" || mode == "PPI")
             {
                 iMode = 1;
             }

@@ -32,9 +32,9 @@ namespace Alsaren.GraphTransform
             }
             else
             {
-                // For a distance of 128 or more the same byte blend is used. Both branches
-                // currently compute the same low byte.
-                low = (byte)((w1 * (byte)lowA + w2 * (byte)lowB) / 16u);
+                // A distance of 128 or more means the two values sit on either side of zero, so
+                // they are blended as signed bytes.
+                low = (byte)((w1 * (sbyte)lowA + w2 * (sbyte)lowB) / 16u);
             }
             return (ushort)(low + ((a >> 8) * w1 + (b >> 8) * w2 >> 4 << 8));
         }
@@ -204,9 +204,7 @@ namespace Alsaren.GraphTransform
             uint* image = (uint*)(void*)destination.Start;
             if (colorTable == null)
             {
-                // pitch * 4 is passed here, but the callee multiplies by 4 again before using it
-                // as a byte stride.
-                Create2DOnlyModeImageT(policy, pInfo, stream, pitch * 4, image, rect);
+                Create2DOnlyModeImageT(policy, pInfo, stream, pitch, image, rect);
                 return;
             }
             // The byte offset of the bottom row is used when m_upSidedown flips the image
