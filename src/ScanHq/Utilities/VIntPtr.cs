@@ -12,7 +12,6 @@ namespace Alsaren.ScanHq.Utilities {
         }
 
         public int this[int index] {
-            get { return _ptr[index]; }
             set { _ptr[index] = value; }
         }
 
