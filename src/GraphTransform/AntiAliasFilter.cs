@@ -33,7 +33,7 @@ namespace Alsaren.GraphTransform {
         int m_numberOfVectors;
 
         /// <summary>
-        /// Caps the non-rectangular tap count, which is also the size of the coefficient array.
+        /// Caps the tap count, which is also the size of the coefficient array.
         /// </summary>
         const int MAX_FILTER_ORDER = 125;
 
@@ -169,8 +169,8 @@ namespace Alsaren.GraphTransform {
 
             if (m_winType == AntiAliasFilterWinType.RectWin) {
                 // Rectangular taps are rounded to an odd count, e.g. ratio 0.125 gives 4, then 5
-                // taps; this path is not capped at the array size.
-                m_filterOrder = (((uint)(0.5 / cutoffFsRatio + 0.5) >> 1) << 1) + 1;
+                // taps, capped at the array size.
+                m_filterOrder = Math.Min((((uint)(0.5 / cutoffFsRatio + 0.5) >> 1) << 1) + 1, MAX_FILTER_ORDER);
             } else {
                 // Other windows get an odd count, e.g. level 1 and ratio 0.125 give (4<<1)+1 = 9
                 // taps.
@@ -211,8 +211,8 @@ namespace Alsaren.GraphTransform {
                 return false;
             }
 
-            // Every tap gets the same value, gain over the square root of the tap count.
-            double ampltitude = m_desireGain / Math.Sqrt(m_filterOrder);
+            // Every tap gets the same value, gain over the tap count, so the taps sum to the gain.
+            double ampltitude = m_desireGain / m_filterOrder;
             ResetValue(m_filterCoeff, ampltitude);
             return true;
         }

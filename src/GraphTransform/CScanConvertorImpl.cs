@@ -514,8 +514,8 @@ namespace Alsaren.GraphTransform
             }
 
             ok = false;
-            // ok reflects only the last section; an earlier failure is overwritten, and an unknown
-            // grid letter leaves ok as it was.
+            // The first section that fails stops the build and makes ok false; an unknown grid
+            // letter leaves ok as it was.
             for (int i = 0; i < noActiveScans; i++)
             {
                 // Copy of the screen origin, shifted by this section's Z origin; depths below are
@@ -564,6 +564,10 @@ namespace Alsaren.GraphTransform
                         m_TSYDir,
                         m_TSMaxValues
                     );
+                }
+                if (!ok)
+                {
+                    break;
                 }
             }
 

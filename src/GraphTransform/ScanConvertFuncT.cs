@@ -416,7 +416,7 @@ namespace Alsaren.GraphTransform
                 uint tissueWeightAddr = *alut1++;
                 if (tissueWeightAddr == 0)
                 {
-                    *pixel = 0u;
+                    *pixel = backgroudColor;
                 }
                 else
                 {
@@ -743,10 +743,10 @@ namespace Alsaren.GraphTransform
             }
             int startPos = (int)(256.0 * (TSStart - depthStart) / depthStep);
             // The height is divided by destinationHeight - 1 so the last row lands on TSEnd. A
-            // height of 1 divides by zero.
-            float posStep = (float)(256.0 * ((TSEnd - TSStart) / depthStep + 1.0) / (double)(destinationHeight - 1));
+            // height of 1 divides by 1, so its only row shows TSStart.
+            float posStep = (float)(256.0 * ((TSEnd - TSStart) / depthStep + 1.0) / (double)System.Math.Max(destinationHeight - 1, 1));
             int startPos2 = (int)(256.0 * (TSStart - depthStart2) / depthStep2);
-            float posStep2 = (float)(256.0 * ((TSEnd - TSStart) / depthStep2 + 1.0) / (double)(destinationHeight - 1));
+            float posStep2 = (float)(256.0 * ((TSEnd - TSStart) / depthStep2 + 1.0) / (double)System.Math.Max(destinationHeight - 1, 1));
             uint* image = (uint*)(void*)destination;
             fixed (void* vectorTable = stream1.vectorTable, vectorTable2 = stream2.vectorTable)
             {

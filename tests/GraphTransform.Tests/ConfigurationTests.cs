@@ -34,6 +34,7 @@ public class ConfigurationTests
     {
         using var transform = Scan.Screen(FImModesEnum.Tissue);
         Assert.False(transform.SetParameter(RecordParams.DisplayMode, "Tissue", FImModesEnum.MTissue));
+        Assert.True(transform.SetParameter(RecordParams.DisplayMode, "Tissue", FImModesEnum.BTMDivTissue));
         Assert.True(transform.SetParameter(RecordParams.DisplayTypePrimary, "Flow", 6));
         Assert.False(transform.SetParameter(RecordParams.DisplayTypePrimary, "Flow", 7));
         Assert.False(transform.SetParameter(RecordParams.DisplayTypePrimary, "Flow", -1));

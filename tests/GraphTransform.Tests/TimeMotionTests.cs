@@ -96,6 +96,11 @@ public class TimeMotionTests
         }
         var error = Assert.Throws<InvalidOperationException>(() => transform.TransformTimeMotionLinesMix(flow, tissue, Columns * 4, strip.Start, Columns));
         Assert.Equal("GraphTransform 6.2", error.Message);
+
+        // A strip one row high shows depth 0 only, which lies above the flow range.
+        transform.SetParameter(RecordParams.TSGridSize, "Tissue", new IVector3D(Columns, 1));
+        transform.TransformTimeMotionLinesMix(tissue, flow, Columns * 4, strip.Start, Columns);
+        Assert.All(Scan.Pixels(strip, Columns), p => Assert.Equal(0x646464u, p));
         foreach (var vector in tissueVectors.Concat(flowVectors)) vector.Dispose();
     }
 }

@@ -2,6 +2,7 @@ namespace Alsaren.ProcessUnits.DisplayLib {
     using System;
     using System.Reflection;
     using System.Runtime.InteropServices;
+    using System.Threading;
 
     using Alsaren.DataManager.Memory;
     using Alsaren.DataManager.Utilities;
@@ -51,9 +52,9 @@ namespace Alsaren.ProcessUnits.DisplayLib {
         }
 
         public ColorTable(int length) {
-            _allocationCounter++;
-            if (_allocationCounter >= 400 && _allocationCounter % 5 == 0) {
-                Logger.ForceWriteLine("ColorTable allocate: {0}", _allocationCounter);
+            int allocations = Interlocked.Increment(ref _allocationCounter);
+            if (allocations >= 400 && allocations % 5 == 0) {
+                Logger.ForceWriteLine("ColorTable allocate: {0}", allocations);
             }
             _table = new NativeArray(length);
             LinkAddresses();
@@ -120,7 +121,7 @@ namespace Alsaren.ProcessUnits.DisplayLib {
             _table.Dispose();
             if (!_disposed) {
                 _disposed = true;
-                _allocationCounter--;
+                Interlocked.Decrement(ref _allocationCounter);
             }
         }
     }
