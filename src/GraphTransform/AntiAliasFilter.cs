@@ -37,9 +37,9 @@ namespace Alsaren.GraphTransform {
         /// </summary>
         const int MAX_FILTER_ORDER = 125;
 
-        private NativeArray TEMPLERBUFFER = new NativeArray(0);
+        private NativeArray m_tempBuffer = new NativeArray(0);
 
-        unsafe double* m_singalProcessBuffer;
+        unsafe double* m_signalProcessBuffer;
         Vector<double> m_databuffer;
 
         int m_filterLevel;
@@ -61,7 +61,7 @@ namespace Alsaren.GraphTransform {
             m_outputSamples = 0;
             m_vectorIncrement = 0;
             m_numberOfVectors = 0;
-            m_singalProcessBuffer = (double*)TEMPLERBUFFER.Start;
+            m_signalProcessBuffer = (double*)m_tempBuffer.Start;
 
             m_databuffer = new Vector<double>();
 
@@ -74,11 +74,11 @@ namespace Alsaren.GraphTransform {
             }
         }
         private unsafe void OnDisposed() {
-            if (TEMPLERBUFFER != null) {
-                TEMPLERBUFFER.Dispose();
-                TEMPLERBUFFER = null;
+            if (m_tempBuffer != null) {
+                m_tempBuffer.Dispose();
+                m_tempBuffer = null;
             }
-            m_singalProcessBuffer = null;
+            m_signalProcessBuffer = null;
         }
 
         /// <summary>
@@ -102,40 +102,40 @@ namespace Alsaren.GraphTransform {
             m_initializeState = true;
         }
 
-        public bool setParamter(AntiAliasFitlerParams parmName, object parmValue) {
+        public bool setParameter(AntiAliasFilterParams parmName, object parmValue) {
             bool success = true;
             switch (parmName) {
-                case AntiAliasFitlerParams.Anti_CutOff:
+                case AntiAliasFilterParams.Anti_CutOff:
                     m_filterCutOff = (double)parmValue;
                     break;
-                case AntiAliasFitlerParams.Anti_winType:
+                case AntiAliasFilterParams.Anti_winType:
                     m_winType = (AntiAliasFilterWinType)parmValue;
                     break;
-                case AntiAliasFitlerParams.Anti_OrderFactor:
+                case AntiAliasFilterParams.Anti_OrderFactor:
                     m_orderFactor = (int)parmValue;
                     break;
-                case AntiAliasFitlerParams.Anti_DesireGain:
+                case AntiAliasFilterParams.Anti_DesireGain:
                     m_desireGain = (double)parmValue;
                     // The gain arrives in decibels and is stored as linear amplitude, so 6 dB
                     // becomes about 2.
                     m_desireGain = Math.Pow(10.0, m_desireGain / 20.0);
                     break;
-                case AntiAliasFitlerParams.Anti_InputSampleRate:
+                case AntiAliasFilterParams.Anti_InputSampleRate:
                     m_inputDataRate = (double)parmValue;
                     break;
-                case AntiAliasFitlerParams.Anti_CosWinDutyRatio:
+                case AntiAliasFilterParams.Anti_CosWinDutyRatio:
                     m_cosWinDutyRatio = (double)parmValue;
                     break;
-                case AntiAliasFitlerParams.Anti_OverSamplerRate:
+                case AntiAliasFilterParams.Anti_OverSamplerRate:
                     m_overSampleRate = (double)parmValue;
                     break;
-                case AntiAliasFitlerParams.Anti_VectorIncrement:
+                case AntiAliasFilterParams.Anti_VectorIncrement:
                     m_vectorIncrement = (int)parmValue;
                     break;
-                case AntiAliasFitlerParams.Anti_NumberOfVectors:
+                case AntiAliasFilterParams.Anti_NumberOfVectors:
                     m_numberOfVectors = (int)parmValue;
                     break;
-                case AntiAliasFitlerParams.Anti_FilterLevel:
+                case AntiAliasFilterParams.Anti_FilterLevel:
                     m_filterLevel = (int)parmValue;
                     break;
                 default:
@@ -150,7 +150,7 @@ namespace Alsaren.GraphTransform {
         /// Returns false and switches to pass-through when either count is zero or the output is
         /// larger.
         /// </summary>
-        public unsafe bool genFilterCoffes() {
+        public unsafe bool genFilterCoeffs() {
             bool success = false;
             if (m_passThrough || m_inputSamples == 0 || m_outputSamples == 0 || (m_outputSamples > m_inputSamples)) {
                 m_passThrough = true;
@@ -195,9 +195,9 @@ namespace Alsaren.GraphTransform {
             long requireSize = (m_inputSamples + m_filterOrder) * sizeof(double);
             // The buffer holds a row plus padding on both sides; it is reallocated only when too
             // small or larger than needed by more than the slack, and the pointer is refreshed.
-            if (TEMPLERBUFFER.Length < requireSize || TEMPLERBUFFER.Length > requireSize + Consts.MemThreshold) {
-                TEMPLERBUFFER.Resize(requireSize);
-                m_singalProcessBuffer = (double*)TEMPLERBUFFER.Start;
+            if (m_tempBuffer.Length < requireSize || m_tempBuffer.Length > requireSize + Consts.MemThreshold) {
+                m_tempBuffer.Resize(requireSize);
+                m_signalProcessBuffer = (double*)m_tempBuffer.Start;
             }
             return success;
         }
@@ -212,8 +212,8 @@ namespace Alsaren.GraphTransform {
             }
 
             // Every tap gets the same value, gain over the tap count, so the taps sum to the gain.
-            double ampltitude = m_desireGain / m_filterOrder;
-            ResetValue(m_filterCoeff, ampltitude);
+            double amplitude = m_desireGain / m_filterOrder;
+            ResetValue(m_filterCoeff, amplitude);
             return true;
         }
 
@@ -224,23 +224,23 @@ namespace Alsaren.GraphTransform {
 
             // The spacing between taps grows with the cutoff, so a wider pass band gives a
             // narrower Gaussian.
-            double ampltitude = (2.0 * Math.PI * 0.42466 * 2.0) * cutoffFsRatio;
+            double amplitude = (2.0 * Math.PI * 0.42466 * 2.0) * cutoffFsRatio;
             double idealOrder = (m_filterOrder + 1) / 2.0;
             double gainSum = 0;
-            double temp = (1.0 - idealOrder) * ampltitude;//coefficients will start from this value
+            double temp = (1.0 - idealOrder) * amplitude;//coefficients will start from this value
 
             for (int i = 0; i < m_filterOrder; i++) {
                 m_filterCoeff[i] = Math.Exp(-temp * temp);
-                temp += ampltitude;
+                temp += amplitude;
                 gainSum += m_filterCoeff[i];
             }
 
             // Normalising makes the taps sum to the desired gain, keeping flat areas at that
             // scale.
-            ampltitude = m_desireGain / gainSum;
+            amplitude = m_desireGain / gainSum;
 
             for (int i = 0; i < m_filterOrder; i++) {
-                m_filterCoeff[i] *= ampltitude;
+                m_filterCoeff[i] *= amplitude;
             }
 
             return true;
@@ -252,20 +252,20 @@ namespace Alsaren.GraphTransform {
                 return false;
             }
 
-            double ampltitude = 2 * Math.PI / (m_filterOrder - 1);
+            double amplitude = 2 * Math.PI / (m_filterOrder - 1);
             double temp = 0;
 
             switch (m_winType) {
                 case AntiAliasFilterWinType.HammingWin:
                     for (int i = 0; i < m_filterOrder; i++) {
                         m_filterCoeff[i] = 0.54 - 0.46 * Math.Cos(temp);
-                        temp += ampltitude;
+                        temp += amplitude;
                     }
                     break;
                 case AntiAliasFilterWinType.HanningWin:
                     for (int i = 0; i < m_filterOrder; i++) {
                         m_filterCoeff[i] = 0.5 - 0.5 * Math.Cos(temp);
-                        temp += ampltitude;
+                        temp += amplitude;
                     }
                     break;
                 case AntiAliasFilterWinType.Hybrid: {
@@ -274,19 +274,19 @@ namespace Alsaren.GraphTransform {
                         // Hamming halves on either side.
                         int coswinWidth = (int)(orderD * m_cosWinDutyRatio + 0.5);
                         int half_windowWidth1 = ((int)m_filterOrder - coswinWidth + 1) / 2;
-                        ampltitude = 2 * Math.PI / (orderD - coswinWidth);
+                        amplitude = 2 * Math.PI / (orderD - coswinWidth);
                         for (int i = 0; i < half_windowWidth1; i++) {
                             m_filterCoeff[i] = 0.54 - 0.46 * Math.Cos(temp);
-                            temp += ampltitude;
+                            temp += amplitude;
                         }
                         for (int i = half_windowWidth1; i < half_windowWidth1 + coswinWidth; i++) {
                             m_filterCoeff[i] = 1;
                         }
                         // Restarts the phase so the right half mirrors the left slope.
-                        temp = ampltitude * (half_windowWidth1 + coswinWidth + 1 - orderD);
+                        temp = amplitude * (half_windowWidth1 + coswinWidth + 1 - orderD);
                         for (int i = half_windowWidth1 + coswinWidth; i < orderD; i++) {
                             m_filterCoeff[i] = 0.54 - 0.46 * Math.Cos(temp);
-                            temp += ampltitude;
+                            temp += amplitude;
                         }
                     }
                     break;
@@ -294,17 +294,17 @@ namespace Alsaren.GraphTransform {
                     break;
             }
 
-            ampltitude = 2 * Math.PI * cutoffFsRatio;
+            amplitude = 2 * Math.PI * cutoffFsRatio;
 
 
             // Short filters widen the sinc more than long ones.
             if (cutoffFsRatio * m_filterOrder < 2.05) {
-                ampltitude *= 1.25;
+                amplitude *= 1.25;
             } else {
-                ampltitude *= 1.16;
+                amplitude *= 1.16;
             }
 
-            temp = ampltitude * (1.0 - m_filterOrder) / 2.0;
+            temp = amplitude * (1.0 - m_filterOrder) / 2.0;
             double gainSum = 0;
             for (uint i = 0; i < m_filterOrder; i++) {
                 // Near zero the sinc is taken as 1, so the window value is left unchanged.
@@ -312,14 +312,14 @@ namespace Alsaren.GraphTransform {
                     m_filterCoeff[i] *= Math.Sin(temp) / temp;
                 }
                 gainSum += m_filterCoeff[i];
-                temp += ampltitude;
+                temp += amplitude;
             }
 
             // Windowed-sinc taps are normalised to unit sum, so the desired gain is ignored here.
-            ampltitude = 1 / gainSum;
+            amplitude = 1 / gainSum;
 
             for (uint i = 0; i < m_filterOrder; i++) {
-                m_filterCoeff[i] *= ampltitude;
+                m_filterCoeff[i] *= amplitude;
             }
 
             return true;
@@ -327,7 +327,7 @@ namespace Alsaren.GraphTransform {
 
 
         private bool getCoeffs(Vector<double> coeffOutput) {
-            if (genFilterCoffes()) {
+            if (genFilterCoeffs()) {
                 ((NotifyList<double>)coeffOutput).Clear();
                 coeffOutput.AddRange(m_filterCoeff, 0, (int)m_filterOrder);
                 return true;
@@ -346,7 +346,7 @@ namespace Alsaren.GraphTransform {
 
             if (m_initializeState) {
                 //init filter
-                if (!genFilterCoffes()) {
+                if (!genFilterCoeffs()) {
                     return false;
                 }
                 m_initializeState = false;
@@ -374,7 +374,7 @@ namespace Alsaren.GraphTransform {
             // Coefficients are rebuilt lazily on the first call after any parameter change.
             if (m_initializeState) {
                 //init filter
-                if (!genFilterCoffes()) {
+                if (!genFilterCoeffs()) {
                     return false;
                 }
                 m_initializeState = false;
@@ -409,7 +409,7 @@ namespace Alsaren.GraphTransform {
 
             if (m_initializeState) {
                 //init filter
-                if (!genFilterCoffes()) {
+                if (!genFilterCoeffs()) {
                     return false;
                 }
                 m_initializeState = false;
@@ -434,19 +434,19 @@ namespace Alsaren.GraphTransform {
             uint numSamples = dataSize + numSideSamplesXtra * 2;
 
             for (int i = 0; i < dataSize; i++) {
-                m_singalProcessBuffer[numSideSamplesXtra + i] = (double)inputdataptr[i];
+                m_signalProcessBuffer[numSideSamplesXtra + i] = (double)inputdataptr[i];
             }
             // The edges are filled by reflecting samples near each end, so borders do not fade
             // toward zero.
             for (int i = 0; i < numSideSamplesXtra; i++) {
-                m_singalProcessBuffer[i] = m_singalProcessBuffer[m_filterOrder - i - 1];
-                m_singalProcessBuffer[numSamples - i - 1] = m_singalProcessBuffer[numSamples - m_filterOrder + i];
+                m_signalProcessBuffer[i] = m_signalProcessBuffer[m_filterOrder - i - 1];
+                m_signalProcessBuffer[numSamples - i - 1] = m_signalProcessBuffer[numSamples - m_filterOrder + i];
             }
 
             for (int j = 0; j < dataSize; j++) {
                 double temp = 0;
                 for (int i = 0; i < m_filterOrder; i++) {
-                    temp += m_filterCoeff[i] * m_singalProcessBuffer[j + i];
+                    temp += m_filterCoeff[i] * m_signalProcessBuffer[j + i];
                 }
                 // Results are clamped to 0..255 before narrowing to a byte.
                 temp = Math.Max(0, temp);

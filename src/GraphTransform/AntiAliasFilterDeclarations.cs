@@ -28,7 +28,7 @@ namespace Alsaren.GraphTransform
         public int m_xEnd;
     };
 
-    internal enum AntiAliasFitlerParams
+    internal enum AntiAliasFilterParams
     {
         /// <summary>
         /// Braced ranges read start:step:end, so the order factor takes 8, 10, … 24.

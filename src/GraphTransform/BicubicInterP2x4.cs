@@ -173,9 +173,9 @@ namespace Alsaren.GraphTransform
         /// argument is evaluated, is removed in builds that do not define DEBUG.
         /// </summary>
         [Conditional("DEBUG")]
-        static void _ASSERTE(bool consition)
+        static void _ASSERTE(bool condition)
         {
-            if (!consition)
+            if (!condition)
             {
                 // Stops in an attached debugger when the condition fails. In DEBUG builds,
                 // execution goes on if no debugger is attached.

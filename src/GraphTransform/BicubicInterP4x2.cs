@@ -166,9 +166,9 @@ namespace Alsaren.GraphTransform
         /// evaluated.
         /// </summary>
         [Conditional("DEBUG")]
-        static void _ASSERTE(bool consition)
+        static void _ASSERTE(bool condition)
         {
-            if (!consition)
+            if (!condition)
             {
                 // Stops only when a debugger is attached; otherwise execution continues.
                 System.Diagnostics.Debugger.Break();

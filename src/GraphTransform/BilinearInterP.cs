@@ -152,9 +152,9 @@ namespace Alsaren.GraphTransform
         /// evaluated.
         /// </summary>
         [Conditional("DEBUG")]
-        static void _ASSERTE(bool consition)
+        static void _ASSERTE(bool condition)
         {
-            if (!consition)
+            if (!condition)
             {
                 System.Diagnostics.Debugger.Break();
             }

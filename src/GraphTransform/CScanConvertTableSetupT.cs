@@ -569,9 +569,9 @@ namespace Alsaren.GraphTransform
                     InitVectorTable(vectorAngles, beamSpaceBeamStart, beamSpaceBeamEnd, invRInterval);
                     m_vectorTablesInit = true;
                 }
-                int vectorsm1 = vectorAngles.Count;
+                int vectorCount = vectorAngles.Count;
                 int v = 0;
-                while (v < vectorsm1 - 1 && beamSpaceBeamStart > vectorAngles[v + 1])
+                while (v < vectorCount - 1 && beamSpaceBeamStart > vectorAngles[v + 1])
                 {
                     v++;
                 }
@@ -650,9 +650,9 @@ namespace Alsaren.GraphTransform
                     InitVectorTable2(vectorAngles, beamSpaceBeamStart, beamSpaceBeamEnd, invRInterval);
                     m_vectorTablesInit = true;
                 }
-                int vectorsm1 = vectorAngles.Count;
+                int vectorCount = vectorAngles.Count;
                 int v = 0;
-                while (v < vectorsm1 - 1 && beamSpaceBeamStart > vectorAngles[v + 1])
+                while (v < vectorCount - 1 && beamSpaceBeamStart > vectorAngles[v + 1])
                 {
                     v++;
                 }

@@ -97,10 +97,10 @@ namespace Alsaren.GraphTransform
                 FImModesEnum.P2DPowerVariance, FImModesEnum.MTissue, FImModesEnum.AnatomicalM
             };
 
-        public bool m_bAntiAliasFiltrSucess;
+        public bool m_bAntiAliasFilterSuccess;
         public AntiAliasFilter m_antiAliasFilter = new AntiAliasFilter();
         public NativeArray m_antiAliasImgRes = new NativeArray(0L);
-        private uint _backgroudColor;
+        private uint _backgroundColor;
 
         /// <summary>
         /// scanN is clamped to ScanSections, so it can never index past the per-section arrays; the
@@ -128,7 +128,7 @@ namespace Alsaren.GraphTransform
             m_TableMaker = new Vector<CScanConvertTableSetupT>(scanN, () => new CScanConvertTableSetupT(new BicubicInterP2x4()));
 
 
-            m_bAntiAliasFiltrSucess = false;
+            m_bAntiAliasFilterSuccess = false;
             // Defaults are applied only to the first m_noSimplexScans sections.
             CommonSetup();
         }
@@ -332,7 +332,7 @@ namespace Alsaren.GraphTransform
                     break;
                 case RecordParams.MonoAntiFilterLevel:
                     int filterLevel = (int)value;
-                    m_antiAliasFilter.setParamter(AntiAliasFitlerParams.Anti_FilterLevel, filterLevel);
+                    m_antiAliasFilter.setParameter(AntiAliasFilterParams.Anti_FilterLevel, filterLevel);
                     ok = true;
                     break;
                 case RecordParams.PixelPoints:
@@ -627,10 +627,10 @@ namespace Alsaren.GraphTransform
                 m_antiAliasImgRes.Length > singleInfo.m_noBeams* singleInfo.m_vectorIncrement + delt)
                 m_antiAliasImgRes.Resize(singleInfo.m_noBeams* singleInfo.m_vectorIncrement);
             m_antiAliasFilter.setInputOutputSamples(m_GridSize[0].X, m_TSGridSize.Y);
-            m_antiAliasFilter.setParamter(AntiAliasFitlerParams.Anti_VectorIncrement, m_vectorIncrement[0]);
-            m_antiAliasFilter.setParamter(AntiAliasFitlerParams.Anti_NumberOfVectors, m_GridSize[0].Y);
+            m_antiAliasFilter.setParameter(AntiAliasFilterParams.Anti_VectorIncrement, m_vectorIncrement[0]);
+            m_antiAliasFilter.setParameter(AntiAliasFilterParams.Anti_NumberOfVectors, m_GridSize[0].Y);
             // Filter coefficients must be generated after all input sizes and parameters are set.
-            m_antiAliasFilter.genFilterCoffes();
+            m_antiAliasFilter.genFilterCoeffs();
 
 
             m_info.m_clearOutside = false;
@@ -695,7 +695,7 @@ namespace Alsaren.GraphTransform
                 // When the anti-alias filter result is marked good, the filtered buffer is read
                 // instead of the raw tissue stream.
                 ScanConvertFuncT.Create2DOnlyModeImageT(new BicubicInterP2x4(), (CSingle2DScanConvertInfo)m_info,
-                    m_bAntiAliasFiltrSucess ? m_antiAliasImgRes.Start : m_stream1, m_colorTable1, m_pitch / 4u, destination, dirtyRect,_backgroudColor);
+                    m_bAntiAliasFilterSuccess ? m_antiAliasImgRes.Start : m_stream1, m_colorTable1, m_pitch / 4u, destination, dirtyRect,_backgroundColor);
 
             }
             else
@@ -715,17 +715,17 @@ namespace Alsaren.GraphTransform
             {
                 CFlow2DScanConvertInfo info = (CFlow2DScanConvertInfo)m_info;
                 info.m_colorPure = m_onlyColor;
-                if (m_bAntiAliasFiltrSucess)
+                if (m_bAntiAliasFilterSuccess)
                     ScanConvertFuncT.Create2DMixModeImageT(new BicubicInterP2x4(), info, m_antiAliasImgRes.Start,
                         m_streamArb, m_stream2, m_colorTable1,
                         m_colorTable2, m_pitch / 4u, destination, dirtyRect, m_DisplayTypePrimary[1],
-                        m_DisplayTypeSecondary[1],_backgroudColor);
+                        m_DisplayTypeSecondary[1],_backgroundColor);
                 else
 
                     ScanConvertFuncT.Create2DMixModeImageT(new BicubicInterP2x4(), info, m_stream1,
                         m_streamArb, m_stream2, m_colorTable1,
                         m_colorTable2, m_pitch / 4u, destination, dirtyRect, m_DisplayTypePrimary[1],
-                        m_DisplayTypeSecondary[1],_backgroudColor);
+                        m_DisplayTypeSecondary[1],_backgroundColor);
             }
             else if(m_streamType1 =="Tissue" && m_streamType2 =="PPI")
             {

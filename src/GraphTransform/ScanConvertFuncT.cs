@@ -83,7 +83,7 @@ namespace Alsaren.GraphTransform
         /// endX + 1 entries. alut is the row's weight/address table and is advanced to startX so it
         /// stays in step with the pixel pointer.
         /// </summary>
-        private static unsafe void Create2DBModeLineT(IPolicy SC_Policy, CScanConvertInfoBase pInfo, nint stream, IValueAccessor<uint> colorTable, int startX, int endX, uint* alut, uint* outputLine, uint backgroudColor = 0u)
+        private static unsafe void Create2DBModeLineT(IPolicy SC_Policy, CScanConvertInfoBase pInfo, nint stream, IValueAccessor<uint> colorTable, int startX, int endX, uint* alut, uint* outputLine, uint backgroundColor = 0u)
         {
             uint* lineStart = outputLine + startX;
             uint* lineEnd = outputLine + endX;
@@ -99,7 +99,7 @@ namespace Alsaren.GraphTransform
                 // background colour and never reaches the interpolation policy.
                 if (weightAddr == 0)
                 {
-                    *pixel = backgroudColor;
+                    *pixel = backgroundColor;
                     continue;
                 }
                 // The policy returns a colour table index. It is cast to int, so it must stay
@@ -199,7 +199,7 @@ namespace Alsaren.GraphTransform
         /// Draws a single 2D view in colour. A null colour table falls back to the raw-value
         /// overload. pitch is in pixels and is turned into bytes here.
         /// </summary>
-        public static unsafe void Create2DOnlyModeImageT(IPolicy policy, CSingle2DScanConvertInfo pInfo, nint stream, IValueAccessor<uint> colorTable, uint pitch, NativeArray destination, IntRect rect, uint backgroudColor = 0u)
+        public static unsafe void Create2DOnlyModeImageT(IPolicy policy, CSingle2DScanConvertInfo pInfo, nint stream, IValueAccessor<uint> colorTable, uint pitch, NativeArray destination, IntRect rect, uint backgroundColor = 0u)
         {
             uint* image = (uint*)(void*)destination.Start;
             if (colorTable == null)
@@ -229,7 +229,7 @@ namespace Alsaren.GraphTransform
                 // untouched.
                 if (xStart >= endX || xEnd <= startX || xEnd > pInfo.m_screenGridSizeX)
                 {
-                    *row = backgroudColor;
+                    *row = backgroundColor;
                     continue;
                 }
                 // The weight table holds one full grid-width row per screen row, so row i starts
@@ -245,7 +245,7 @@ namespace Alsaren.GraphTransform
                 {
                     xEnd = endX;
                 }
-                Create2DBModeLineT(policy, pInfo, stream, colorTable, xStart, xEnd, weightAddrs, row, backgroudColor);
+                Create2DBModeLineT(policy, pInfo, stream, colorTable, xStart, xEnd, weightAddrs, row, backgroundColor);
             }
         }
 
@@ -338,7 +338,7 @@ namespace Alsaren.GraphTransform
         /// holds the main and arbitration tissue lines side by side, at 48000 bytes (12000 pixels)
         /// each. This caps x at 11999, which is why callers reject runs ending past 12000.
         /// </summary>
-        private static unsafe void Create2DMixModeLineOverlapT(IPolicy policy, CFlow2DScanConvertInfo pInfo, nint stream1, nint streamArb, nint stream2, IValueAccessor<uint> colorTable1, IValueAccessor<uint> colorTable2, int startX2, int endX2, uint* alut1, uint* alut2, uint* outputLine, uint backgroudColor = 0u)
+        private static unsafe void Create2DMixModeLineOverlapT(IPolicy policy, CFlow2DScanConvertInfo pInfo, nint stream1, nint streamArb, nint stream2, IValueAccessor<uint> colorTable1, IValueAccessor<uint> colorTable2, int startX2, int endX2, uint* alut1, uint* alut2, uint* outputLine, uint backgroundColor = 0u)
         {
             using NativeArray nativeArray = new NativeArray(96000L);
             uint* tissueLine = (uint*)(void*)nativeArray.Start;
@@ -370,7 +370,7 @@ namespace Alsaren.GraphTransform
                     uint tissueWeightAddr = *alut1++;
                     if (tissueWeightAddr == 0)
                     {
-                        *pixel = backgroudColor;
+                        *pixel = backgroundColor;
                     }
                     else
                     {
@@ -416,7 +416,7 @@ namespace Alsaren.GraphTransform
                 uint tissueWeightAddr = *alut1++;
                 if (tissueWeightAddr == 0)
                 {
-                    *pixel = backgroudColor;
+                    *pixel = backgroundColor;
                 }
                 else
                 {
@@ -461,30 +461,30 @@ namespace Alsaren.GraphTransform
         /// boundary pixels startX2 and endX2 are drawn by both paths, and the overlap pass writes
         /// last, so it wins.
         /// </summary>
-        private static unsafe void Create2DMixModeLineT(IPolicy policy, CFlow2DScanConvertInfo pInfo, nint stream1, nint streamArb, nint stream2, IValueAccessor<uint> colorTable1, IValueAccessor<uint> colorTable2, int startX1, int endX1, int startX2, int endX2, int displayTypePrimary, int displayTypeSecondary, uint* abslut1, uint* abslut2, uint* outputLine, uint backgroudColor = 0u)
+        private static unsafe void Create2DMixModeLineT(IPolicy policy, CFlow2DScanConvertInfo pInfo, nint stream1, nint streamArb, nint stream2, IValueAccessor<uint> colorTable1, IValueAccessor<uint> colorTable2, int startX1, int endX1, int startX2, int endX2, int displayTypePrimary, int displayTypeSecondary, uint* abslut1, uint* abslut2, uint* outputLine, uint backgroundColor = 0u)
         {
             // The flow run misses the tissue run, so the whole row is tissue only.
             if (startX2 > endX1 || endX2 < startX1)
             {
-                Create2DBModeLineT(policy, pInfo, stream1, colorTable1, startX1, endX1, abslut1, outputLine, backgroudColor);
+                Create2DBModeLineT(policy, pInfo, stream1, colorTable1, startX1, endX1, abslut1, outputLine, backgroundColor);
                 return;
             }
             if (startX1 < startX2)
             {
-                Create2DBModeLineT(policy, pInfo, stream1, colorTable1, startX1, startX2, abslut1, outputLine, backgroudColor);
+                Create2DBModeLineT(policy, pInfo, stream1, colorTable1, startX1, startX2, abslut1, outputLine, backgroundColor);
             }
             if (endX1 > endX2)
             {
-                Create2DBModeLineT(policy, pInfo, stream1, colorTable1, endX2, endX1, abslut1, outputLine, backgroudColor);
+                Create2DBModeLineT(policy, pInfo, stream1, colorTable1, endX2, endX1, abslut1, outputLine, backgroundColor);
             }
-            Create2DMixModeLineOverlapT(policy, pInfo, stream1, streamArb, stream2, colorTable1, colorTable2, System.Math.Max(startX1, startX2), System.Math.Min(endX1, endX2), abslut1, abslut2, outputLine, backgroudColor);
+            Create2DMixModeLineOverlapT(policy, pInfo, stream1, streamArb, stream2, colorTable1, colorTable2, System.Math.Max(startX1, startX2), System.Math.Min(endX1, endX2), abslut1, abslut2, outputLine, backgroundColor);
         }
 
         /// <summary>
         /// Draws tissue with a colour-flow or power-Doppler overlay. Both weight tables share the
         /// grid width as their row stride.
         /// </summary>
-        public static unsafe void Create2DMixModeImageT(IPolicy policy, CFlow2DScanConvertInfo processingInfo, nint stream1, nint streamArb, nint stream2, IValueAccessor<uint> colorTable1, IValueAccessor<uint> colorTable2, uint pitch, NativeArray destination, IntRect rect, int displayTypePrimary, int displayTypeSecondary, uint backgroudColor = 0u)
+        public static unsafe void Create2DMixModeImageT(IPolicy policy, CFlow2DScanConvertInfo processingInfo, nint stream1, nint streamArb, nint stream2, IValueAccessor<uint> colorTable1, IValueAccessor<uint> colorTable2, uint pitch, NativeArray destination, IntRect rect, int displayTypePrimary, int displayTypeSecondary, uint backgroundColor = 0u)
         {
             uint* image = (uint*)(void*)destination.Start;
             uint* lastRow = (uint*)((byte*)image + (processingInfo.m_screenGridSizeY - 1) * pitch * 4L);
@@ -531,7 +531,7 @@ namespace Alsaren.GraphTransform
                 // Display type 5 selects signed interpolation for unsigned-mode flow. This sets
                 // shared state on processingInfo.
                 processingInfo.m_signedPDI = displayTypePrimary == 5 ? true : false;
-                Create2DMixModeLineT(policy, processingInfo, stream1, streamArb, stream2, colorTable1, colorTable2, xStart, xEnd, xStart2, xEnd2, displayTypePrimary, displayTypeSecondary, weightAddrs, weightAddrs2, row, backgroudColor);
+                Create2DMixModeLineT(policy, processingInfo, stream1, streamArb, stream2, colorTable1, colorTable2, xStart, xEnd, xStart2, xEnd2, displayTypePrimary, displayTypeSecondary, weightAddrs, weightAddrs2, row, backgroundColor);
             }
         }
 

@@ -129,7 +129,7 @@ namespace Alsaren.GraphTransform
 
                 // Anti-aliasing runs on stream1 before conversion. Its result flag is kept on the
                 // converter for DuplexConvert.
-                _impl.m_bAntiAliasFiltrSucess = _impl.m_antiAliasFilter.filtImage2DData(new BytePtr(_impl.m_stream1),
+                _impl.m_bAntiAliasFilterSuccess = _impl.m_antiAliasFilter.filtImage2DData(new BytePtr(_impl.m_stream1),
                                                                                         new BytePtr(_impl.m_antiAliasImgRes.Start));
 
                 _impl.DuplexConvert(destination, dirtyRect);
@@ -195,7 +195,7 @@ namespace Alsaren.GraphTransform
                 _impl.m_colorTable2 = stream2._colorTable;
                 _impl.m_pitch = (uint)pitch;
 
-                _impl.m_bAntiAliasFiltrSucess = _impl.m_antiAliasFilter.filtImage2DData(new BytePtr(_impl.m_stream1),
+                _impl.m_bAntiAliasFilterSuccess = _impl.m_antiAliasFilter.filtImage2DData(new BytePtr(_impl.m_stream1),
                                                                                         new BytePtr(_impl.m_antiAliasImgRes.Start));
 
                 _impl.DuplexConvert(destination, dirtyRect);
@@ -220,7 +220,7 @@ namespace Alsaren.GraphTransform
             _impl.m_colorTable1 = stream1._colorTable;
             _impl.m_colorTable2 = stream1._colorTable;
             _impl.m_pitch = (uint)pitch;
-            _impl.m_bAntiAliasFiltrSucess = _impl.m_antiAliasFilter.filtImage2DData(new BytePtr(_impl.m_stream1),
+            _impl.m_bAntiAliasFilterSuccess = _impl.m_antiAliasFilter.filtImage2DData(new BytePtr(_impl.m_stream1),
                                                                                     new BytePtr(_impl.m_antiAliasImgRes.Start));
             _impl.Convert(destination, dirtyRect);
         }
