@@ -5,7 +5,6 @@ namespace Alsaren.GraphTransform {
     using Alsaren.DataManager.Utilities;
     using Alsaren.MathLib;
     using Alsaren.ScanHq.Utilities;
-    using Alsaren.GraphTransform;
 
     /// <summary>
     /// Low-pass smooths each row before it is reduced from the input to the output sample count;
@@ -174,7 +173,7 @@ namespace Alsaren.GraphTransform {
             } else {
                 // Other windows get an odd count, e.g. level 1 and ratio 0.125 give (4<<1)+1 = 9
                 // taps.
-                m_filterOrder = Math.Min((uint)(((uint)(m_orderFactor * 0.25 / cutoffFsRatio + 0.5) << 1) + 1), MAX_FILTER_ORDER);
+                m_filterOrder = Math.Min(((uint)(m_orderFactor * 0.25 / cutoffFsRatio + 0.5) << 1) + 1, MAX_FILTER_ORDER);
             }
 
             ResetValue(m_filterCoeff, 0);
@@ -269,12 +268,11 @@ namespace Alsaren.GraphTransform {
                     }
                     break;
                 case AntiAliasFilterWinType.Hybrid: {
-                        uint orderD = m_filterOrder;
                         // The middle part is held flat at 1 for this share of the taps, with
                         // Hamming halves on either side.
-                        int coswinWidth = (int)(orderD * m_cosWinDutyRatio + 0.5);
+                        int coswinWidth = (int)(m_filterOrder * m_cosWinDutyRatio + 0.5);
                         int half_windowWidth1 = ((int)m_filterOrder - coswinWidth + 1) / 2;
-                        amplitude = 2 * Math.PI / (orderD - coswinWidth);
+                        amplitude = 2 * Math.PI / (m_filterOrder - coswinWidth);
                         for (int i = 0; i < half_windowWidth1; i++) {
                             m_filterCoeff[i] = 0.54 - 0.46 * Math.Cos(temp);
                             temp += amplitude;
@@ -283,8 +281,8 @@ namespace Alsaren.GraphTransform {
                             m_filterCoeff[i] = 1;
                         }
                         // Restarts the phase so the right half mirrors the left slope.
-                        temp = amplitude * (half_windowWidth1 + coswinWidth + 1 - orderD);
-                        for (int i = half_windowWidth1 + coswinWidth; i < orderD; i++) {
+                        temp = amplitude * (half_windowWidth1 + coswinWidth + 1 - m_filterOrder);
+                        for (int i = half_windowWidth1 + coswinWidth; i < m_filterOrder; i++) {
                             m_filterCoeff[i] = 0.54 - 0.46 * Math.Cos(temp);
                             temp += amplitude;
                         }
@@ -328,7 +326,7 @@ namespace Alsaren.GraphTransform {
 
         private bool getCoeffs(Vector<double> coeffOutput) {
             if (genFilterCoeffs()) {
-                ((NotifyList<double>)coeffOutput).Clear();
+                coeffOutput.Clear();
                 coeffOutput.AddRange(m_filterCoeff, 0, (int)m_filterOrder);
                 return true;
             }
@@ -434,7 +432,7 @@ namespace Alsaren.GraphTransform {
             uint numSamples = dataSize + numSideSamplesXtra * 2;
 
             for (int i = 0; i < dataSize; i++) {
-                m_signalProcessBuffer[numSideSamplesXtra + i] = (double)inputdataptr[i];
+                m_signalProcessBuffer[numSideSamplesXtra + i] = inputdataptr[i];
             }
             // The edges are filled by reflecting samples near each end, so borders do not fade
             // toward zero.

@@ -68,7 +68,7 @@ namespace Alsaren.GraphTransform
                     {
                         // The phase is the fraction of each tap given to the left column. For
                         // phase 8 the fraction is 0.5.
-                        float fOffset = (float)phase / 16.0f;
+                        float fOffset = phase / 16.0f;
                         int coeff0, coeff1, coeff2_left, coeff2_right, coeff3_left, coeff3_right, coeff4_left, coeff4_right;
 
                         // Rounds away from zero, so a negative tap rounds to a more negative
@@ -205,7 +205,7 @@ namespace Alsaren.GraphTransform
             // a = x + mZoom
             // this is not the correct location in src to drag!
             // this is the location relative to the current location
-            byte* uSrc = ((Byte*)stream + (wa >> 8));
+            byte* uSrc = stream + (wa >> 8);
             // This boundary is the start of the second row. Any uSrc before it has no row above
             // it.
             byte* pColumn1 = stream + vInc;

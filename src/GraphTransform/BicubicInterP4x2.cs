@@ -64,7 +64,7 @@ namespace Alsaren.GraphTransform
                    {
                        // This fraction gives the share of each tap that goes to the first of the
                        // two rows. Phase 4 gives 0.25.
-                       float fOffset = (float)phase / 16.0f;
+                       float fOffset = phase / 16.0f;
                        int coeff0, coeff1, coeff2_left, coeff2_right, coeff3_left, coeff3_right, coeff4_left, coeff4_right;
 
                        // Rounds away from zero, so a negative tap gives a more negative integer.
@@ -197,7 +197,7 @@ namespace Alsaren.GraphTransform
             // a = x + mZoom
             // this is not the correct location in src to drag!
             // this is the location relative to the current location
-            byte* uSrc = ((Byte*)stream + (wa >> 8));
+            byte* uSrc = stream + (wa >> 8);
             // A uSrc below stream+1 is the first column of the first row, which has no left
             // neighbour. Only the first row is checked against this bound.
             byte* pColumn1 = stream + 1;

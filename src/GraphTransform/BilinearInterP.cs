@@ -43,8 +43,8 @@ namespace Alsaren.GraphTransform
                     {
                         // Fractions go up in steps of 1/16 and never reach 1.0, so pixel uSrc
                         // always has a non-zero weight.
-                        float xOffset = (float)phase / 16.0f;
-                        float yOffset = (float)offset / 16.0f;
+                        float xOffset = phase / 16.0f;
+                        float yOffset = offset / 16.0f;
                         // Each weight is truncated rather than rounded. For example, at x = y =
                         // 0.0625: 3600 + 240 + 240 + 16 = 4096.
                         int coeff_a = (int)(4096.0f * (1.0f - yOffset) * (1.0f - xOffset));
@@ -103,7 +103,7 @@ namespace Alsaren.GraphTransform
             // destination variable
             // this is not the correct location in src to drag!
             // this is the location relative to the current location
-            byte* uSrc = ((Byte*)stream + (wa  >> 8));
+            byte* uSrc = stream + (wa  >> 8);
             // The low 8 bits pick the weight set; the bits above them give the byte offset of the
             // upper-left pixel.
             short wWeightIndex = (short)(wa & 0xff);

@@ -199,7 +199,7 @@ namespace Alsaren.GraphTransform
                 float anglet = 0.0f;
                 if (angle <= 1)
                 {
-                    denominator = (float)(1.0f - angle);
+                    denominator = 1.0f - angle;
                     numerator = angle;
                     // At angle 1 the direction points straight along the second axis, so the ratio
                     // is undefined and pi/2 is used instead.
@@ -595,8 +595,8 @@ namespace Alsaren.GraphTransform
                     int yt = ys*screenGridSize.X;
                     for (int xs = xBeg; xs <= xEnd; xs++)
                     {
-                        float x0 = (float) (x00 + sfCart2XIntv*xs);
-                        float y0 = (float) (y00 + sfCart2YIntv*ys);
+                        float x0 = x00 + sfCart2XIntv*xs;
+                        float y0 = y00 + sfCart2YIntv*ys;
                         // The inverse of the InitTrigonometricLut spacing: x0/y0 in [-4, 4] maps
                         // to index 0..16383. For example x0/y0 = 0 gives 8191.
                         int an = (int) (((x0/y0 + 4.0)*16383.0)/8.0);
@@ -668,8 +668,8 @@ namespace Alsaren.GraphTransform
                     // outside the sector are zeroed through the vector and sample range checks.
                     for (int xs = xBeg; xs <= xEnd; xs++)
                     {
-                        float x0 = (float) (x00 + sfCart2XIntv*xs);
-                        float y0 = (float) (y00 + sfCart2YIntv*ys);
+                        float x0 = x00 + sfCart2XIntv*xs;
+                        float y0 = y00 + sfCart2YIntv*ys;
                         // The arguments are swapped, so the angle is measured from the depth axis.
                         // The shift by 2 then matches the index layout of InitTrigonometricLut2.
                         double tmp = diangle(y0, x0);

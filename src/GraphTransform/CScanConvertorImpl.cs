@@ -3,7 +3,6 @@ using Alsaren.DataManager.Data;
 using Alsaren.DataManager.Infrastructure;
 using Alsaren.DataManager.Process;
 using Alsaren.DataManager.Utilities;
-using Alsaren.GraphTransform;
 using Alsaren.Infrastructure;
 using Alsaren.Infrastructure.DataTypes;
 using Alsaren.MathLib;
@@ -180,13 +179,11 @@ namespace Alsaren.GraphTransform
             switch (paramId)
             {
                 case RecordParams.TSOrigin:
-                    DVector3D tSOrigoValue = (DVector3D)value;
-                    m_TSOrigo = tSOrigoValue;
+                    m_TSOrigo = (DVector3D)value;
                     ok = true;
                     break;
                 case RecordParams.TSXDir:
-                    DVector3D tsXDIrValue = (DVector3D)value;
-                    m_TSXDir = tsXDIrValue;
+                    m_TSXDir = (DVector3D)value;
                     ok = true;
                     break;
                 case RecordParams.TSYDir:
@@ -194,8 +191,7 @@ namespace Alsaren.GraphTransform
                     ok = true;
                     break;
                 case RecordParams.TSPhyMaxValues:
-                    DVector3D maxValue = (DVector3D)value;
-                    m_TSMaxValues = maxValue;
+                    m_TSMaxValues = (DVector3D)value;
                     ok = true;
                     break;
                 case RecordParams.TSGridSize:
@@ -284,8 +280,7 @@ namespace Alsaren.GraphTransform
                     ok = true;
                     break;
                 case RecordParams.VectorWfAngles:
-                    double[] eVectorWfAnglesValue = (double[])value;
-                    m_VectorAngleArray[iMode].CopyFrom(eVectorWfAnglesValue);
+                    m_VectorAngleArray[iMode].CopyFrom((double[])value);
                     ok = true;
                     break;
                 case RecordParams.BeamGridSize:
@@ -327,18 +322,16 @@ namespace Alsaren.GraphTransform
                         Logger.WriteLineError("GraphTransform: Unknown value: {0}", dTypePrimaryValue);
                         return false;
                     }
-                    m_DisplayTypePrimary[iMode] = (int)value;
+                    m_DisplayTypePrimary[iMode] = dTypePrimaryValue;
                     ok = true;
                     break;
                 case RecordParams.MonoAntiFilterLevel:
-                    int filterLevel = (int)value;
-                    m_antiAliasFilter.setParameter(AntiAliasFilterParams.Anti_FilterLevel, filterLevel);
+                    m_antiAliasFilter.setParameter(AntiAliasFilterParams.Anti_FilterLevel, (int)value);
                     ok = true;
                     break;
                 case RecordParams.PixelPoints:
 
-                    double[] PixelPointsValue = (double[])value;
-                    m_PixelPoints[iMode].CopyFrom(PixelPointsValue);
+                    m_PixelPoints[iMode].CopyFrom((double[])value);
                     ok = true;
                     break;
 

@@ -88,7 +88,7 @@ namespace Alsaren.GraphTransform
             uint* lineStart = outputLine + startX;
             uint* lineEnd = outputLine + endX;
             alut += startX;
-            byte* source = (byte*)(void*)stream;
+            byte* source = (byte*)stream;
             int vectorIncrement = pInfo.m_vectorIncrement;
             int noBeams = pInfo.m_noBeams;
             uint* pixel;
@@ -118,7 +118,7 @@ namespace Alsaren.GraphTransform
             uint* lineStart = outputLine + startX;
             uint* lineEnd = outputLine + endX;
             alut += startX;
-            byte* source = (byte*)(void*)stream;
+            byte* source = (byte*)stream;
             int vectorIncrement = pInfo.m_vectorIncrement;
             int noBeams = pInfo.m_noBeams;
             uint* pixel;
@@ -144,7 +144,7 @@ namespace Alsaren.GraphTransform
             uint* lineStart = outputLine + startX;
             uint* lineEnd = outputLine + endX;
             alut += startX;
-            byte* source = (byte*)(void*)stream;
+            byte* source = (byte*)stream;
             int vectorIncrement = pInfo.m_vectorIncrement2;
             int noBeams = pInfo.m_noBeams2;
             uint* pixel;
@@ -173,8 +173,8 @@ namespace Alsaren.GraphTransform
             uint* lineStartArb = outputLineArb + startX;
             uint* lineEndArb = outputLineArb + endX;
             alut += startX;
-            byte* source = (byte*)(void*)stream;
-            byte* sourceArb = (byte*)(void*)streamArb;
+            byte* source = (byte*)stream;
+            byte* sourceArb = (byte*)streamArb;
             int vectorIncrement = pInfo.m_vectorIncrement;
             int noBeams = pInfo.m_noBeams;
             uint* pixel;
@@ -201,7 +201,7 @@ namespace Alsaren.GraphTransform
         /// </summary>
         public static unsafe void Create2DOnlyModeImageT(IPolicy policy, CSingle2DScanConvertInfo pInfo, nint stream, IValueAccessor<uint> colorTable, uint pitch, NativeArray destination, IntRect rect, uint backgroundColor = 0u)
         {
-            uint* image = (uint*)(void*)destination.Start;
+            uint* image = (uint*)destination.Start;
             if (colorTable == null)
             {
                 Create2DOnlyModeImageT(policy, pInfo, stream, pitch, image, rect);
@@ -234,7 +234,7 @@ namespace Alsaren.GraphTransform
                 }
                 // The weight table holds one full grid-width row per screen row, so row i starts
                 // at i * m_screenGridSizeX. It is indexed by absolute x.
-                uint* weightAddrs = (uint*)((int*)(void*)pInfo.m_weightAddrLut.Start + i * pInfo.m_screenGridSizeX);
+                uint* weightAddrs = (uint*)pInfo.m_weightAddrLut.Start + i * pInfo.m_screenGridSizeX;
                 // The sector run is narrowed to the clip rectangle. xEnd may equal endX, which the
                 // inclusive line fillers then write.
                 if (startX > xStart)
@@ -273,7 +273,7 @@ namespace Alsaren.GraphTransform
                 {
                     continue;
                 }
-                uint* weightAddrs = (uint*)((int*)(void*)pInfo.m_weightAddrLut.Start + i * pInfo.m_screenGridSizeX);
+                uint* weightAddrs = (uint*)pInfo.m_weightAddrLut.Start + i * pInfo.m_screenGridSizeX;
                 if (startX > xStart)
                 {
                     xStart = startX;
@@ -317,7 +317,7 @@ namespace Alsaren.GraphTransform
             // stays below 65536.
             tissueValArb &= 0xFFu;
             tissueValArb <<= 8;
-            byte tissueRate = ((byte*)((nint)arbitrationTable + (nint)((flowArb & 0xFF) + (nint)tissueValArb)))[65536];
+            byte tissueRate = (arbitrationTable + flowArb + tissueValArb)[65536];
             return CalcTransparentPixelValueT(tissueColorTable[(int)tissueVal], flowColorTable[flowVal], tissueRate, (byte)(64 - tissueRate));
         }
 
@@ -329,7 +329,7 @@ namespace Alsaren.GraphTransform
             byte flowArb = arbitrationTable[flowVal];
             tissueValArb &= 0xFFu;
             tissueValArb <<= 8;
-            byte tissueRate = ((byte*)((nint)arbitrationTable + (nint)((flowArb & 0xFF) + (nint)tissueValArb)))[65536];
+            byte tissueRate = (arbitrationTable + flowArb + tissueValArb)[65536];
             return CalcTransparentPixelValueT(tissueColorTable[(int)tissueVal], flowColorTable[flowVal], tissueRate, (byte)(64 - tissueRate));
         }
 
@@ -341,8 +341,8 @@ namespace Alsaren.GraphTransform
         private static unsafe void Create2DMixModeLineOverlapT(IPolicy policy, CFlow2DScanConvertInfo pInfo, nint stream1, nint streamArb, nint stream2, IValueAccessor<uint> colorTable1, IValueAccessor<uint> colorTable2, int startX2, int endX2, uint* alut1, uint* alut2, uint* outputLine, uint backgroundColor = 0u)
         {
             using NativeArray nativeArray = new NativeArray(96000L);
-            uint* tissueLine = (uint*)(void*)nativeArray.Start;
-            uint* tissueLineArb = (uint*)(void*)(nativeArray.Start + (int)(nativeArray.Length / 2));
+            uint* tissueLine = (uint*)nativeArray.Start;
+            uint* tissueLineArb = (uint*)(nativeArray.Start + (int)(nativeArray.Length / 2));
             int vectorIncrement = pInfo.m_vectorIncrement2;
             uint* lineStart = outputLine + startX2;
             uint* lineEnd = outputLine + endX2;
@@ -355,7 +355,7 @@ namespace Alsaren.GraphTransform
             uint* tissueArb = tissueLineArb + startX2;
             byte* arbitrationTable = pInfo.m_arbitrationLut.Ptr;
             alut1 += startX2;
-            ushort* flowStream = (ushort*)(void*)stream2;
+            ushort* flowStream = (ushort*)stream2;
             if (pInfo.m_signedMode)
             {
                 for (pixel = lineStart; pixel <= lineEnd; pixel++)
@@ -366,7 +366,7 @@ namespace Alsaren.GraphTransform
                     // The upper 24 bits of a flow weight word are the sample offset in ushorts.
                     // The low byte holds two 4-bit weights: x in the low nibble, y in the high
                     // nibble.
-                    ushort* flowSample = (ushort*)((nint)flowStream + (nint)((flowWeightAddr >> 8) * 2u));
+                    ushort* flowSample = flowStream + (flowWeightAddr >> 8);
                     uint tissueWeightAddr = *alut1++;
                     if (tissueWeightAddr == 0)
                     {
@@ -412,7 +412,7 @@ namespace Alsaren.GraphTransform
                 ushort flowValue;
                 ushort flowValueNext;
                 uint flowWeightAddr = *alut2++;
-                ushort* flowSample = (ushort*)((nint)flowStream + (nint)((flowWeightAddr >> 8) * 2u));
+                ushort* flowSample = flowStream + (flowWeightAddr >> 8);
                 uint tissueWeightAddr = *alut1++;
                 if (tissueWeightAddr == 0)
                 {
@@ -486,7 +486,7 @@ namespace Alsaren.GraphTransform
         /// </summary>
         public static unsafe void Create2DMixModeImageT(IPolicy policy, CFlow2DScanConvertInfo processingInfo, nint stream1, nint streamArb, nint stream2, IValueAccessor<uint> colorTable1, IValueAccessor<uint> colorTable2, uint pitch, NativeArray destination, IntRect rect, int displayTypePrimary, int displayTypeSecondary, uint backgroundColor = 0u)
         {
-            uint* image = (uint*)(void*)destination.Start;
+            uint* image = (uint*)destination.Start;
             uint* lastRow = (uint*)((byte*)image + (processingInfo.m_screenGridSizeY - 1) * pitch * 4L);
             LimitSLN(processingInfo, rect, out var startX, out var endX, out var startY, out var endY);
             for (int i = startY; i < endY; i++)
@@ -510,8 +510,8 @@ namespace Alsaren.GraphTransform
                 }
                 int xStart2 = processingInfo.m_pixelRunLut2[i].m_xStart;
                 int xEnd2 = processingInfo.m_pixelRunLut2[i].m_xEnd;
-                uint* weightAddrs = (uint*)((int*)(void*)processingInfo.m_weightAddrLut.Start + i * processingInfo.m_screenGridSizeX);
-                uint* weightAddrs2 = (uint*)((int*)(void*)processingInfo.m_weightAddrLut2.Start + i * processingInfo.m_screenGridSizeX);
+                uint* weightAddrs = (uint*)processingInfo.m_weightAddrLut.Start + i * processingInfo.m_screenGridSizeX;
+                uint* weightAddrs2 = (uint*)processingInfo.m_weightAddrLut2.Start + i * processingInfo.m_screenGridSizeX;
                 if (startX > xStart)
                 {
                     xStart = startX;
@@ -530,7 +530,7 @@ namespace Alsaren.GraphTransform
                 }
                 // Display type 5 selects signed interpolation for unsigned-mode flow. This sets
                 // shared state on processingInfo.
-                processingInfo.m_signedPDI = displayTypePrimary == 5 ? true : false;
+                processingInfo.m_signedPDI = displayTypePrimary == 5;
                 Create2DMixModeLineT(policy, processingInfo, stream1, streamArb, stream2, colorTable1, colorTable2, xStart, xEnd, xStart2, xEnd2, displayTypePrimary, displayTypeSecondary, weightAddrs, weightAddrs2, row, backgroundColor);
             }
         }
@@ -542,8 +542,8 @@ namespace Alsaren.GraphTransform
         private static unsafe void CreatePPI2DModeLineOverlapT(IPolicy policy, CPPI2DScanConvertInfo pInfo, nint stream1, nint stream2, IValueAccessor<uint> colorTable1, IValueAccessor<uint> colorTable2, int startX2, int endX2, uint* alut1, uint* alut2, uint* outputLine)
         {
             using NativeArray nativeArray = new NativeArray(96000L);
-            uint* firstLine = (uint*)(void*)nativeArray.Start;
-            uint* secondLine = (uint*)(void*)(nativeArray.Start + (int)(nativeArray.Length / 2));
+            uint* firstLine = (uint*)nativeArray.Start;
+            uint* secondLine = (uint*)(nativeArray.Start + (int)(nativeArray.Length / 2));
             uint* lineStart = outputLine + startX2;
             uint* lineEnd = outputLine + endX2;
             Create2DBModeLineOnlyT(policy, pInfo, stream1, startX2, endX2, alut1, firstLine);
@@ -587,7 +587,7 @@ namespace Alsaren.GraphTransform
         /// </summary>
         public static unsafe void Create2DPPIModeImageT(IPolicy policy, CPPI2DScanConvertInfo processingInfo, nint stream1, nint stream2, IValueAccessor<uint> colorTable1, IValueAccessor<uint> colorTable2, uint pitch, NativeArray destination, IntRect rect)
         {
-            uint* image = (uint*)(void*)destination.Start;
+            uint* image = (uint*)destination.Start;
             uint* lastRow = (uint*)((byte*)image + (processingInfo.m_screenGridSizeY - 1) * pitch * 4L);
             LimitSLN(processingInfo, rect, out var startX, out var endX, out var startY, out var endY);
             for (int i = startY; i < endY; i++)
@@ -609,8 +609,8 @@ namespace Alsaren.GraphTransform
                 }
                 int xStart2 = processingInfo.m_pixelRunLut2[i].m_xStart;
                 int xEnd2 = processingInfo.m_pixelRunLut2[i].m_xEnd;
-                uint* weightAddrs = (uint*)((int*)(void*)processingInfo.m_weightAddrLut.Start + i * processingInfo.m_screenGridSizeX);
-                uint* weightAddrs2 = (uint*)((int*)(void*)processingInfo.m_weightAddrLut2.Start + i * processingInfo.m_screenGridSizeX);
+                uint* weightAddrs = (uint*)processingInfo.m_weightAddrLut.Start + i * processingInfo.m_screenGridSizeX;
+                uint* weightAddrs2 = (uint*)processingInfo.m_weightAddrLut2.Start + i * processingInfo.m_screenGridSizeX;
                 if (startX > xStart)
                 {
                     xStart = startX;
@@ -648,22 +648,22 @@ namespace Alsaren.GraphTransform
             {
                 return;
             }
-            float baseLineOffset = (float)baseLineShift / (float)destinationHeight;
+            float baseLineOffset = (float)baseLineShift / destinationHeight;
             if (!updown)
             {
-                baseLineOffset = 0f - baseLineOffset;
+                baseLineOffset = -baseLineOffset;
             }
             // Fixed-point start position in 1/256 samples. Example: TSStart - depthStart = 2 and
             // depthStep = 0.5 give 1024, which is sample 4.
             int startPos = (int)(256.0 * (TSStart - depthStart) / depthStep);
-            float posStep = (float)(256.0 * ((TSEnd - TSStart) / depthStep + 1.0) / (double)destinationHeight);
+            float posStep = (float)(256.0 * ((TSEnd - TSStart) / depthStep + 1.0) / destinationHeight);
             fixed (void* vectorTable = stream.vectorTable)
             {
                 byte** vectors = (byte**)vectorTable;
                 int[] vectorIndexTable = stream.vectorIndexTable;
                 byte[] vectorOffsetTable = stream.vectorOffsetTable;
                 int totalVectors = stream.TotalVectors;
-                uint* image = (uint*)(void*)destination;
+                uint* image = (uint*)destination;
                 for (int i = 0; i < destinationWidth; i++)
                 {
                     int vectorIndex = vectorIndexTable[i];
@@ -690,15 +690,15 @@ namespace Alsaren.GraphTransform
                             rowIndex = destinationHeight - rowIndex - 1;
                         }
                         uint* row = image + rowIndex * pitch;
-                        float samplePos = ((float)startPos + posStep * (float)j) / 256f;
+                        float samplePos = (startPos + posStep * j) / 256f;
                         // The baseline shift is added in whole sample lengths, plus one extra
                         // noSamples, so the modulo below wraps around instead of going negative.
                         samplePos += baseLineOffset * noSamples + noSamples;
                         int sampleIndex = (int)samplePos % noSamples;
-                        uint fraction = (uint)(256f * (samplePos - (float)(int)samplePos));
+                        uint fraction = (uint)(256f * (samplePos - (int)samplePos));
                         uint fractionRest = 256 - fraction;
-                        byte* sample = (byte*)(*(nint*)(vectors + vectorIndex)) + sampleIndex;
-                        byte* nextVectorSample = (byte*)(*(nint*)(vectors + nextVectorIndex)) + sampleIndex;
+                        byte* sample = vectors[vectorIndex] + sampleIndex;
+                        byte* nextVectorSample = vectors[nextVectorIndex] + sampleIndex;
                         byte* sampleBelow = sample + 1;
                         byte* nextVectorSampleBelow = nextVectorSample + 1;
                         // The last sample wraps to sample 0 as its neighbour, so the baseline roll
@@ -744,10 +744,10 @@ namespace Alsaren.GraphTransform
             int startPos = (int)(256.0 * (TSStart - depthStart) / depthStep);
             // The height is divided by destinationHeight - 1 so the last row lands on TSEnd. A
             // height of 1 divides by 1, so its only row shows TSStart.
-            float posStep = (float)(256.0 * ((TSEnd - TSStart) / depthStep + 1.0) / (double)System.Math.Max(destinationHeight - 1, 1));
+            float posStep = (float)(256.0 * ((TSEnd - TSStart) / depthStep + 1.0) / System.Math.Max(destinationHeight - 1, 1));
             int startPos2 = (int)(256.0 * (TSStart - depthStart2) / depthStep2);
-            float posStep2 = (float)(256.0 * ((TSEnd - TSStart) / depthStep2 + 1.0) / (double)System.Math.Max(destinationHeight - 1, 1));
-            uint* image = (uint*)(void*)destination;
+            float posStep2 = (float)(256.0 * ((TSEnd - TSStart) / depthStep2 + 1.0) / System.Math.Max(destinationHeight - 1, 1));
+            uint* image = (uint*)destination;
             fixed (void* vectorTable = stream1.vectorTable, vectorTable2 = stream2.vectorTable)
             {
                 byte** vectors = (byte**)vectorTable;
@@ -784,7 +784,7 @@ namespace Alsaren.GraphTransform
                     uint weightNext = vectorOffsetTable[i];
                     // The 0..256 weight is reduced to sixteenths. Example: offset 64 gives 192 >>
                     // 4 = 12 for the current vector and 4 for the next.
-                    uint weightCurrent2 = (uint)((int)(256u - vectorOffsetTable2[i]) >> 4);
+                    uint weightCurrent2 = (256u - vectorOffsetTable2[i]) >> 4;
                     uint weightNext2 = 16 - weightCurrent2;
                     for (int j = 0; j < destinationHeight; j++)
                     {
@@ -794,33 +794,33 @@ namespace Alsaren.GraphTransform
                             rowIndex = destinationHeight - rowIndex - 1;
                         }
                         uint* row = (uint*)((byte*)image + rowIndex * pitch * 4L);
-                        float samplePos = ((float)startPos + posStep * (float)j) / 256f;
-                        float samplePos2 = ((float)startPos2 + posStep2 * (float)j) / 256f;
+                        float samplePos = (startPos + posStep * j) / 256f;
+                        float samplePos2 = (startPos2 + posStep2 * j) / 256f;
                         // Rows outside the tissue depth range are skipped and left unchanged. The
                         // condition also keeps sample + 1 inside the vector.
-                        if (samplePos < 0f || samplePos >= (float)(noSamples - 1))
+                        if (samplePos < 0f || samplePos >= noSamples - 1)
                         {
                             continue;
                         }
-                        uint fraction = (uint)(256f * (samplePos - (float)(int)samplePos));
+                        uint fraction = (uint)(256f * (samplePos - (int)samplePos));
                         uint fractionRest = 256 - fraction;
-                        uint fraction2 = (uint)(16f * (samplePos2 - (float)(int)samplePos2));
+                        uint fraction2 = (uint)(16f * (samplePos2 - (int)samplePos2));
                         uint fractionRest2 = 16 - fraction2;
-                        byte* sample = (byte*)(*(nint*)(vectors + vectorIndex)) + (int)samplePos;
-                        byte* nextVectorSample = (byte*)(*(nint*)(vectors + nextVectorIndex)) + (int)samplePos;
+                        byte* sample = vectors[vectorIndex] + (int)samplePos;
+                        byte* nextVectorSample = vectors[nextVectorIndex] + (int)samplePos;
                         byte* sampleBelow = sample + 1;
                         byte* nextVectorSampleBelow = nextVectorSample + 1;
                         uint tissueValue = (*sample * weightCurrent + *nextVectorSample * weightNext) >> 8;
                         uint tissueValueBelow = (*sampleBelow * weightCurrent + *nextVectorSampleBelow * weightNext) >> 8;
                         tissueValue = tissueValue * fractionRest + tissueValueBelow * fraction >> 8;
                         // Outside the flow depth range the pixel shows tissue only.
-                        if (samplePos2 < 0f || samplePos2 >= (float)(noSamples2 - 1))
+                        if (samplePos2 < 0f || samplePos2 >= noSamples2 - 1)
                         {
                             row[i] = colorTable1[(int)tissueValue];
                             continue;
                         }
-                        ushort* flowSample = (ushort*)((short*)(*(nint*)(vectors2 + vectorIndex2)) + (int)samplePos2);
-                        ushort* nextVectorFlowSample = (ushort*)((short*)(*(nint*)(vectors2 + nextVectorIndex2)) + (int)samplePos2);
+                        ushort* flowSample = vectors2[vectorIndex2] + (int)samplePos2;
+                        ushort* nextVectorFlowSample = vectors2[nextVectorIndex2] + (int)samplePos2;
                         ushort* flowSampleBelow = flowSample + 1;
                         ushort* nextVectorFlowSampleBelow = nextVectorFlowSample + 1;
                         ushort flowValue = InterpForSignedMode(*flowSample, *nextVectorFlowSample, weightCurrent2, weightNext2);

@@ -104,8 +104,8 @@ namespace Alsaren.GraphTransform
                 BytePtr tissueStream = new BytePtr(tissueBuffer.Start);
 
                 // if arb smoothing is not applied, use stream1
-                int vectorSize = (int)((CDuplex2DScanConvertInfo)_impl.m_info).m_vectorIncrement;
-                int noBeams = (int)((CDuplex2DScanConvertInfo)_impl.m_info).m_noBeams;
+                int vectorSize = ((CDuplex2DScanConvertInfo)_impl.m_info).m_vectorIncrement;
+                int noBeams = ((CDuplex2DScanConvertInfo)_impl.m_info).m_noBeams;
 
                 // A weight of 0, which is also the default when the key is absent, turns smoothing
                 // off. The raw tissue stream then doubles as the arb stream.
@@ -173,8 +173,8 @@ namespace Alsaren.GraphTransform
                 BytePtr tissueStream = new BytePtr(tissueBuffer.Start);
 
                 // if arb smoothing is not applied, use stream1
-                int vectorSize = (int)((CDuplex2DScanConvertInfo)_impl.m_info).m_vectorIncrement;
-                int noBeams = (int)((CDuplex2DScanConvertInfo)_impl.m_info).m_noBeams;
+                int vectorSize = ((CDuplex2DScanConvertInfo)_impl.m_info).m_vectorIncrement;
+                int noBeams = ((CDuplex2DScanConvertInfo)_impl.m_info).m_noBeams;
 
                 int centerWeight = _impl.ImagePPRes.GetValue("Flow_Spatial_Smoothing", "ArbSmoothCenterWeight", 0);
 
@@ -246,9 +246,6 @@ namespace Alsaren.GraphTransform
         public void TransformTimeMotionLines(TransformParamTM stream1,
                                         int pitch, IntPtr destination, int destinationWidth, bool upDown = false)
         {
-            bool gridIsInitialized = false;
-
-
             if (destination == IntPtr.Zero || pitch == 0)
             {
                 throw new InvalidOperationException("GraphTransform 5");
@@ -270,8 +267,6 @@ namespace Alsaren.GraphTransform
                                                 _impl.m_DepthStart[0], _impl.m_DepthEnd[0],
                                                 _impl.m_TSOrigo.X, _impl.m_TSMaxValues.X, _impl.m_GridSize[0].X, upDown, stream1._colorTable, pitch / 4,
                                                 destination, _impl.m_BaseLineShift[0] * (upDown ? -1 : 1), twoByTwo);
-
-                gridIsInitialized = true;
             }
             else
             {
@@ -282,8 +277,6 @@ namespace Alsaren.GraphTransform
         public void TransformTimeMotionLinesMix(TransformParamTM stream1, TransformParamTM stream2,
                                         int pitch, IntPtr destination, int destinationWidth, bool upDown = false)
         {
-            bool gridIsInitialized = false;
-
             if (destination == IntPtr.Zero || pitch == 0)
             {
                 throw new InvalidOperationException("GraphTransform 6.1");
