@@ -19,7 +19,7 @@ namespace Alsaren.GraphTransform {
         /// Flow uses a coarser grid of 16 steps.
         /// </summary>
         public const int FLOW_TIMEMOTION_TRANSFORM_GRID = 1 << FLOW_TMSC_SHIFT;
-        public const double PI = 03.1415926;
+        public const double PI = 3.1415926;
 
     }
 }

@@ -70,48 +70,48 @@ namespace Alsaren.GraphTransform
                        // Rounds away from zero, so a negative tap gives a more negative integer.
                        if (m_Coeff_Bicubic[offset*4] > 0.0f)
                        {
-                           coeff1 = (int)(4096.0f * m_Coeff_Bicubic[offset * 4] * fOffset + 0.5f);
+                           coeff1 = (int)(API.TableScale * m_Coeff_Bicubic[offset * 4] * fOffset + 0.5f);
                        }
                        else
                        {
-                           coeff1 = (int)(4096.0f * m_Coeff_Bicubic[offset * 4] * fOffset - 0.5f);
+                           coeff1 = (int)(API.TableScale * m_Coeff_Bicubic[offset * 4] * fOffset - 0.5f);
                        }
 
                        if (m_Coeff_Bicubic[offset * 4 + 1] > 0.0f)
                        {
-                           coeff2_left = (int)(4096.0f * m_Coeff_Bicubic[offset * 4 + 1] * fOffset + 0.5f);
+                           coeff2_left = (int)(API.TableScale * m_Coeff_Bicubic[offset * 4 + 1] * fOffset + 0.5f);
                        }
                        else
                        {
-                           coeff2_left = (int)(4096.0f * m_Coeff_Bicubic[offset * 4 + 1] * fOffset - 0.5f);
+                           coeff2_left = (int)(API.TableScale * m_Coeff_Bicubic[offset * 4 + 1] * fOffset - 0.5f);
                        }
                        // The second-row share is the truncated tap minus the rounded first-row
                        // share. For example, with tap 0.8575 at phase 4: 3512 - 878 = 2634.
-                       coeff2_right = (int)(4096.0f * m_Coeff_Bicubic[offset * 4 + 1]) - coeff2_left;
+                       coeff2_right = (int)(API.TableScale * m_Coeff_Bicubic[offset * 4 + 1]) - coeff2_left;
 
                        if (m_Coeff_Bicubic[offset * 4 + 2] > 0.0f)
                        {
-                           coeff3_left = (int)(4096.0f * m_Coeff_Bicubic[offset * 4 + 2] * fOffset + 0.5f);
+                           coeff3_left = (int)(API.TableScale * m_Coeff_Bicubic[offset * 4 + 2] * fOffset + 0.5f);
                        }
                        else
                        {
-                           coeff3_left = (int)(4096.0f * m_Coeff_Bicubic[offset * 4 + 2] * fOffset - 0.5f);
+                           coeff3_left = (int)(API.TableScale * m_Coeff_Bicubic[offset * 4 + 2] * fOffset - 0.5f);
                        }
-                       coeff3_right = (int)(4096.0f * m_Coeff_Bicubic[offset * 4 + 2]) - coeff3_left;
+                       coeff3_right = (int)(API.TableScale * m_Coeff_Bicubic[offset * 4 + 2]) - coeff3_left;
 
                        if (m_Coeff_Bicubic[offset * 4 + 3] > 0.0f)
                        {
-                           coeff4_left = (int)(4096.0f * m_Coeff_Bicubic[offset * 4 + 3] * fOffset + 0.5f);
+                           coeff4_left = (int)(API.TableScale * m_Coeff_Bicubic[offset * 4 + 3] * fOffset + 0.5f);
                        }
                        else
                        {
-                           coeff4_left = (int)(4096.0f * m_Coeff_Bicubic[offset * 4 + 3] * fOffset - 0.5f);
+                           coeff4_left = (int)(API.TableScale * m_Coeff_Bicubic[offset * 4 + 3] * fOffset - 0.5f);
                        }
-                       coeff4_right = (int)(4096.0f * m_Coeff_Bicubic[offset * 4 + 3]) - coeff4_left;
+                       coeff4_right = (int)(API.TableScale * m_Coeff_Bicubic[offset * 4 + 3]) - coeff4_left;
 
                        // coeff0 takes the leftover rounding, so all eight weights always add up to
                        // 4096.
-                       coeff0 = 4096 - (coeff1 + coeff2_left + coeff2_right + coeff3_left + coeff3_right + coeff4_left + coeff4_right);
+                       coeff0 = API.TableScale - (coeff1 + coeff2_left + coeff2_right + coeff3_left + coeff3_right + coeff4_left + coeff4_right);
 
                        // write a packed word
                        // B0 = coefficient for pixel-1
@@ -125,7 +125,7 @@ namespace Alsaren.GraphTransform
 
                        // Since coeff0 is derived from the others, this sum can only differ from
                        // 4096 if the integers overflow.
-                       _ASSERTE(4096 == (coeff0 + coeff1 + coeff2_left + coeff2_right + coeff3_left + coeff3_right + coeff4_left + coeff4_right));
+                       _ASSERTE(API.TableScale == (coeff0 + coeff1 + coeff2_left + coeff2_right + coeff3_left + coeff3_right + coeff4_left + coeff4_right));
 
                        // they must fit in 16bit word
                        _ASSERTE(coeff0 <= 32767);

@@ -47,10 +47,10 @@ namespace Alsaren.GraphTransform
                         float yOffset = offset / 16.0f;
                         // Each weight is truncated rather than rounded. For example, at x = y =
                         // 0.0625: 3600 + 240 + 240 + 16 = 4096.
-                        int coeff_a = (int)(4096.0f * (1.0f - yOffset) * (1.0f - xOffset));
-                        int coeff_b = (int)(4096.0f * (1.0f - yOffset) * (xOffset));
-                        int coeff_c = (int)(4096.0f * (yOffset) * (1.0f - xOffset));
-                        int coeff_d = (int)(4096.0f * (yOffset) * (xOffset));
+                        int coeff_a = (int)(API.TableScale * (1.0f - yOffset) * (1.0f - xOffset));
+                        int coeff_b = (int)(API.TableScale * (1.0f - yOffset) * (xOffset));
+                        int coeff_c = (int)(API.TableScale * (yOffset) * (1.0f - xOffset));
+                        int coeff_d = (int)(API.TableScale * (yOffset) * (xOffset));
 
                         // write a packed word
                         // B0 = coefficient for the upper left pixel
@@ -63,7 +63,7 @@ namespace Alsaren.GraphTransform
                         short* pWord = (short*)&pBilinearWeightLut[phase + (offset << 4)];
                         // This assert relies on truncation leaving no remainder. That holds
                         // because every product of sixteenths times 4096 is a whole number.
-                        _ASSERTE(4096 == coeff_a + coeff_b + coeff_c + coeff_d); 
+                        _ASSERTE(API.TableScale == coeff_a + coeff_b + coeff_c + coeff_d); 
                         // they must fit in 16bit word
                         _ASSERTE(coeff_a <= 32767);
                         _ASSERTE(coeff_a >= -32768);

@@ -61,22 +61,22 @@ namespace Alsaren.GraphTransform
         /// <summary>
         /// Angle to tan(angle) lut
         /// </summary>
-        private float[] m_atanTable = new float[16384];
+        private float[] m_atanTable = new float[API.SCD_ANGLE_GRID];
 
         /// <summary>
         /// Angle to 1/cos(angle) lut
         /// </summary>
-        private float[] m_invCosTable = new float[16384];
+        private float[] m_invCosTable = new float[API.SCD_ANGLE_GRID];
 
         /// <summary>
         /// Angle to atan2(angle) lut
         /// </summary>
-        private float[] m_atanTable2 = new float[65536];
+        private float[] m_atanTable2 = new float[API.SCD_ANGLE_GRID2];
 
         /// <summary>
         /// Angle to 1/cos2(angle) lut
         /// </summary>
-        private float[] m_invCosTable2 = new float[65536];
+        private float[] m_invCosTable2 = new float[API.SCD_ANGLE_GRID2];
         #region 构造与析构
         public CScanConvertTableSetupT(IPolicy policy)
         {
@@ -152,7 +152,7 @@ namespace Alsaren.GraphTransform
             // The buffer is reallocated only when it is too small or more than 10 KiB too large,
             // so small grid changes reuse the memory.
             if (m_weightAddrLutBuffer.Length < weightAddrInPixels
-                || m_weightAddrLutBuffer.Length > weightAddrInPixels + 10 * 1024)
+                || m_weightAddrLutBuffer.Length > weightAddrInPixels + Consts.MemThreshold)
                 {m_weightAddrLutBuffer.Resize(weightAddrInPixels);}
             NativeMemory.MemZero(m_weightAddrLutBuffer.Start, weightAddrInPixels);
             InitInterpolationCoefs();
@@ -170,9 +170,9 @@ namespace Alsaren.GraphTransform
         /// </summary>
         private bool InitTrigonometricLut()
         {
-            float step = 8.0f / (16384 - 1);
+            float step = 8.0f / (API.SCD_ANGLE_GRID - 1);
             float angle = -4.0f;
-            for (int i = 0; i < 16384; i++)
+            for (int i = 0; i < API.SCD_ANGLE_GRID; i++)
             {
                 m_atanTable[i] = (float)Math.Atan(angle);
                 m_invCosTable[i] = (float)(1 / Math.Cos(m_atanTable[i]));
@@ -190,9 +190,9 @@ namespace Alsaren.GraphTransform
         private bool InitTrigonometricLut2()
         {
             bool bRepeat = true;
-            float step = 4.0f / (65536 - 1);
+            float step = 4.0f / (API.SCD_ANGLE_GRID2 - 1);
             float angle = (float)(2.0 + step);
-            for (int i = 0; i < 65536; i++)
+            for (int i = 0; i < API.SCD_ANGLE_GRID2; i++)
             {
                 float denominator;
                 float numerator;
@@ -212,7 +212,7 @@ namespace Alsaren.GraphTransform
                 {
                     denominator = 1.0f - angle;
                     numerator = 2.0f - angle;
-                    anglet = (float)(Math.Atan(numerator / denominator) + 3.1415926);
+                    anglet = (float)(Math.Atan(numerator / denominator) + API.PI);
                 }
                 else if (angle <= 3)
                 {
@@ -221,7 +221,7 @@ namespace Alsaren.GraphTransform
                     if (denominator == 0)
                         {anglet = (float)(-Math.PI / 2);}
                     else
-                        {anglet = (float)(Math.Atan(numerator / denominator) - 3.1415926);}
+                        {anglet = (float)(Math.Atan(numerator / denominator) - API.PI);}
                 }
                 else if (angle < 4)
                 {
@@ -255,13 +255,13 @@ namespace Alsaren.GraphTransform
             int vectors = angleArray.Count;
             int i = 0;
             int j = 0;
-            while (j < 16384 && m_atanTable[j] < StartAngle)
+            while (j < API.SCD_ANGLE_GRID && m_atanTable[j] < StartAngle)
             {
                 m_vectorTable[j] = -16;
                 m_rTable[j] = 0;
                 j++;
             }
-            while (j < 16384 && m_atanTable[j] < EndAngle)
+            while (j < API.SCD_ANGLE_GRID && m_atanTable[j] < EndAngle)
             {
                 float angle = m_atanTable[j];
                 // angleArray must be ascending; i only moves forward because the table angles
@@ -287,7 +287,7 @@ namespace Alsaren.GraphTransform
                 m_rTable[j] = (int)(0.5 + 16 * m_invCosTable[j] * invDepthIncrement);
                 j++;
             }
-            while (j < 16384)
+            while (j < API.SCD_ANGLE_GRID)
             {
                 m_vectorTable[j] = vectors * 16;
                 m_rTable[j] = 0;
@@ -309,13 +309,13 @@ namespace Alsaren.GraphTransform
             int j = 0;
             // Needs at least two vectors; with one vector this divides by zero.
             double delta = Math.Abs(angleArray[0] - angleArray[vectors - 1]) / (vectors - 1);
-            while (j < 65536 && m_atanTable2[j] < StartAngle)
+            while (j < API.SCD_ANGLE_GRID2 && m_atanTable2[j] < StartAngle)
             {
                 m_vectorTable[j] = -16;
                 m_rTable[j] = 0;
                 j++;
             }
-            while (j < 65536 && m_atanTable2[j] < EndAngle)
+            while (j < API.SCD_ANGLE_GRID2 && m_atanTable2[j] < EndAngle)
             {
                 float angle = m_atanTable2[j];
                 while (i < vectors - 1 && angle >= StartAngle + delta * (i + 1))
@@ -335,7 +335,7 @@ namespace Alsaren.GraphTransform
                 m_rTable[j] = (int)(0.5 + 16 * m_invCosTable2[j] * invDepthIncrement);
                 j++;
             }
-            while (j < 65536)
+            while (j < API.SCD_ANGLE_GRID2)
             {
                 m_vectorTable[j] = vectors * 16;
                 m_rTable[j] = 0;
@@ -564,8 +564,8 @@ namespace Alsaren.GraphTransform
                 if (!m_vectorTablesInit)
                 {
                         
-                    m_vectorTable = new Vector<int>(16384);
-                    m_rTable = new Vector<int>(16384);
+                    m_vectorTable = new Vector<int>(API.SCD_ANGLE_GRID);
+                    m_rTable = new Vector<int>(API.SCD_ANGLE_GRID);
                     InitVectorTable(vectorAngles, beamSpaceBeamStart, beamSpaceBeamEnd, invRInterval);
                     m_vectorTablesInit = true;
                 }
@@ -645,8 +645,8 @@ namespace Alsaren.GraphTransform
             {
                 if (!m_vectorTablesInit)
                 {
-                    m_vectorTable = new Vector<int>(65536);
-                    m_rTable = new Vector<int>(65536);
+                    m_vectorTable = new Vector<int>(API.SCD_ANGLE_GRID2);
+                    m_rTable = new Vector<int>(API.SCD_ANGLE_GRID2);
                     InitVectorTable2(vectorAngles, beamSpaceBeamStart, beamSpaceBeamEnd, invRInterval);
                     m_vectorTablesInit = true;
                 }

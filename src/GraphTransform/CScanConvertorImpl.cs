@@ -615,9 +615,8 @@ namespace Alsaren.GraphTransform
             // The buffer is resized only when it is too small or more than 10240 elements too
             // large; for example 128 beams x 512 samples needs 65536, so any length from 65536 to
             // 75776 is kept.
-            int delt = 10240;
             if(m_antiAliasImgRes.Length < singleInfo.m_noBeams* singleInfo.m_vectorIncrement ||
-                m_antiAliasImgRes.Length > singleInfo.m_noBeams* singleInfo.m_vectorIncrement + delt)
+                m_antiAliasImgRes.Length > singleInfo.m_noBeams* singleInfo.m_vectorIncrement + Consts.MemThreshold)
                 m_antiAliasImgRes.Resize(singleInfo.m_noBeams* singleInfo.m_vectorIncrement);
             m_antiAliasFilter.setInputOutputSamples(m_GridSize[0].X, m_TSGridSize.Y);
             m_antiAliasFilter.setParameter(AntiAliasFilterParams.Anti_VectorIncrement, m_vectorIncrement[0]);

@@ -504,7 +504,7 @@ namespace Alsaren.GraphTransform
                 int xEnd = processingInfo.m_pixelRunLut[i].m_xEnd;
                 // Rows ending past 12000 are skipped because the overlap scratch buffer holds only
                 // 12000 pixels.
-                if (xStart >= endX || xEnd <= startX || xEnd > 12000)
+                if (xStart >= endX || xEnd <= startX || xEnd > API.MAX_SCANLINE_LENGTH)
                 {
                     continue;
                 }
@@ -603,7 +603,7 @@ namespace Alsaren.GraphTransform
                 }
                 int xStart = processingInfo.m_pixelRunLut[i].m_xStart;
                 int xEnd = processingInfo.m_pixelRunLut[i].m_xEnd;
-                if (xStart >= endX || xEnd <= startX || xEnd > 12000)
+                if (xStart >= endX || xEnd <= startX || xEnd > API.MAX_SCANLINE_LENGTH)
                 {
                     continue;
                 }
@@ -655,8 +655,8 @@ namespace Alsaren.GraphTransform
             }
             // Fixed-point start position in 1/256 samples. Example: TSStart - depthStart = 2 and
             // depthStep = 0.5 give 1024, which is sample 4.
-            int startPos = (int)(256.0 * (TSStart - depthStart) / depthStep);
-            float posStep = (float)(256.0 * ((TSEnd - TSStart) / depthStep + 1.0) / destinationHeight);
+            int startPos = (int)(API.TIMEMOTION_TRANSFORM_GRID * (TSStart - depthStart) / depthStep);
+            float posStep = (float)(API.TIMEMOTION_TRANSFORM_GRID * ((TSEnd - TSStart) / depthStep + 1.0) / destinationHeight);
             fixed (void* vectorTable = stream.vectorTable)
             {
                 byte** vectors = (byte**)vectorTable;
@@ -690,13 +690,13 @@ namespace Alsaren.GraphTransform
                             rowIndex = destinationHeight - rowIndex - 1;
                         }
                         uint* row = image + rowIndex * pitch;
-                        float samplePos = (startPos + posStep * j) / 256f;
+                        float samplePos = (startPos + posStep * j) / API.TIMEMOTION_TRANSFORM_FLOAT_GRID;
                         // The baseline shift is added in whole sample lengths, plus one extra
                         // noSamples, so the modulo below wraps around instead of going negative.
                         samplePos += baseLineOffset * noSamples + noSamples;
                         int sampleIndex = (int)samplePos % noSamples;
-                        uint fraction = (uint)(256f * (samplePos - (int)samplePos));
-                        uint fractionRest = 256 - fraction;
+                        uint fraction = (uint)(API.TIMEMOTION_TRANSFORM_FLOAT_GRID * (samplePos - (int)samplePos));
+                        uint fractionRest = API.TIMEMOTION_TRANSFORM_GRID - fraction;
                         byte* sample = vectors[vectorIndex] + sampleIndex;
                         byte* nextVectorSample = vectors[nextVectorIndex] + sampleIndex;
                         byte* sampleBelow = sample + 1;
@@ -708,9 +708,9 @@ namespace Alsaren.GraphTransform
                             sampleBelow = sample - sampleIndex;
                             nextVectorSampleBelow = nextVectorSample - sampleIndex;
                         }
-                        uint value = (*sample * weightCurrent + *nextVectorSample * weightNext) >> 8;
-                        uint valueBelow = (*sampleBelow * weightCurrent + *nextVectorSampleBelow * weightNext) >> 8;
-                        value = value * fractionRest + valueBelow * fraction >> 8;
+                        uint value = (*sample * weightCurrent + *nextVectorSample * weightNext) >> API.TMSC_SHIFT;
+                        uint valueBelow = (*sampleBelow * weightCurrent + *nextVectorSampleBelow * weightNext) >> API.TMSC_SHIFT;
+                        value = value * fractionRest + valueBelow * fraction >> API.TMSC_SHIFT;
                         // value is at most 255 because both blends divide by 256, so the index
                         // stays within 0..255.
                         int index = (int)System.Math.Min(System.Math.Max(0u, value), 255u);
@@ -741,12 +741,12 @@ namespace Alsaren.GraphTransform
             {
                 return;
             }
-            int startPos = (int)(256.0 * (TSStart - depthStart) / depthStep);
+            int startPos = (int)(API.TIMEMOTION_TRANSFORM_GRID * (TSStart - depthStart) / depthStep);
             // The height is divided by destinationHeight - 1 so the last row lands on TSEnd. A
             // height of 1 divides by 1, so its only row shows TSStart.
-            float posStep = (float)(256.0 * ((TSEnd - TSStart) / depthStep + 1.0) / System.Math.Max(destinationHeight - 1, 1));
-            int startPos2 = (int)(256.0 * (TSStart - depthStart2) / depthStep2);
-            float posStep2 = (float)(256.0 * ((TSEnd - TSStart) / depthStep2 + 1.0) / System.Math.Max(destinationHeight - 1, 1));
+            float posStep = (float)(API.TIMEMOTION_TRANSFORM_GRID * ((TSEnd - TSStart) / depthStep + 1.0) / System.Math.Max(destinationHeight - 1, 1));
+            int startPos2 = (int)(API.TIMEMOTION_TRANSFORM_GRID * (TSStart - depthStart2) / depthStep2);
+            float posStep2 = (float)(API.TIMEMOTION_TRANSFORM_GRID * ((TSEnd - TSStart) / depthStep2 + 1.0) / System.Math.Max(destinationHeight - 1, 1));
             uint* image = (uint*)destination;
             fixed (void* vectorTable = stream1.vectorTable, vectorTable2 = stream2.vectorTable)
             {
@@ -784,8 +784,8 @@ namespace Alsaren.GraphTransform
                     uint weightNext = vectorOffsetTable[i];
                     // The 0..256 weight is reduced to sixteenths. Example: offset 64 gives 192 >>
                     // 4 = 12 for the current vector and 4 for the next.
-                    uint weightCurrent2 = (256u - vectorOffsetTable2[i]) >> 4;
-                    uint weightNext2 = 16 - weightCurrent2;
+                    uint weightCurrent2 = (256u - vectorOffsetTable2[i]) >> API.FLOW_TMSC_SHIFT;
+                    uint weightNext2 = API.FLOW_TIMEMOTION_TRANSFORM_GRID - weightCurrent2;
                     for (int j = 0; j < destinationHeight; j++)
                     {
                         int rowIndex = j;
@@ -794,25 +794,25 @@ namespace Alsaren.GraphTransform
                             rowIndex = destinationHeight - rowIndex - 1;
                         }
                         uint* row = (uint*)((byte*)image + rowIndex * pitch * 4L);
-                        float samplePos = (startPos + posStep * j) / 256f;
-                        float samplePos2 = (startPos2 + posStep2 * j) / 256f;
+                        float samplePos = (startPos + posStep * j) / API.TIMEMOTION_TRANSFORM_FLOAT_GRID;
+                        float samplePos2 = (startPos2 + posStep2 * j) / API.TIMEMOTION_TRANSFORM_FLOAT_GRID;
                         // Rows outside the tissue depth range are skipped and left unchanged. The
                         // condition also keeps sample + 1 inside the vector.
                         if (samplePos < 0f || samplePos >= noSamples - 1)
                         {
                             continue;
                         }
-                        uint fraction = (uint)(256f * (samplePos - (int)samplePos));
-                        uint fractionRest = 256 - fraction;
-                        uint fraction2 = (uint)(16f * (samplePos2 - (int)samplePos2));
-                        uint fractionRest2 = 16 - fraction2;
+                        uint fraction = (uint)(API.TIMEMOTION_TRANSFORM_FLOAT_GRID * (samplePos - (int)samplePos));
+                        uint fractionRest = API.TIMEMOTION_TRANSFORM_GRID - fraction;
+                        uint fraction2 = (uint)(API.FLOW_TIMEMOTION_TRANSFORM_GRID * (samplePos2 - (int)samplePos2));
+                        uint fractionRest2 = API.FLOW_TIMEMOTION_TRANSFORM_GRID - fraction2;
                         byte* sample = vectors[vectorIndex] + (int)samplePos;
                         byte* nextVectorSample = vectors[nextVectorIndex] + (int)samplePos;
                         byte* sampleBelow = sample + 1;
                         byte* nextVectorSampleBelow = nextVectorSample + 1;
-                        uint tissueValue = (*sample * weightCurrent + *nextVectorSample * weightNext) >> 8;
-                        uint tissueValueBelow = (*sampleBelow * weightCurrent + *nextVectorSampleBelow * weightNext) >> 8;
-                        tissueValue = tissueValue * fractionRest + tissueValueBelow * fraction >> 8;
+                        uint tissueValue = (*sample * weightCurrent + *nextVectorSample * weightNext) >> API.TMSC_SHIFT;
+                        uint tissueValueBelow = (*sampleBelow * weightCurrent + *nextVectorSampleBelow * weightNext) >> API.TMSC_SHIFT;
+                        tissueValue = tissueValue * fractionRest + tissueValueBelow * fraction >> API.TMSC_SHIFT;
                         // Outside the flow depth range the pixel shows tissue only.
                         if (samplePos2 < 0f || samplePos2 >= noSamples2 - 1)
                         {
