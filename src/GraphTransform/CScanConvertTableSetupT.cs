@@ -552,7 +552,6 @@ namespace Alsaren.GraphTransform
             DVector3D pp2 = new DVector3D(pixelPoints[2], pixelPoints[3]);
             DVector3D pp3 = new DVector3D(pixelPoints[4], pixelPoints[5]);
             DVector3D pp4 = new DVector3D(pixelPoints[6], pixelPoints[7]);
-            #region 原处理逻辑
             // Within about ±75°, a tangent range of roughly ±3.8, the 16384-entry tan-indexed
             // table is used. Wider sectors fall outside its ±4 range and switch to the
             // diangle-indexed tables.
@@ -710,7 +709,6 @@ namespace Alsaren.GraphTransform
                     m_pixelRuns[ys].m_xEnd = xEnd;
                 }
             }
-            #endregion
             return true;
 
         }
